@@ -1,0 +1,12 @@
+namespace WinSightCs.Services;
+
+/// <summary>
+/// Unknown comes last, so it is separate from the graded levels.
+/// </summary>
+public enum HealthSeverity
+{
+    Good,
+    Attention,
+    ActionNeeded,
+    Unknown
+}
