@@ -1,4 +1,4 @@
-namespace WinSightCs.Export;
+namespace At.Dorsazo.WinSight.Export;
 
 /// <summary>
 /// Compares two redacted report snapshots and returns field-level differences.

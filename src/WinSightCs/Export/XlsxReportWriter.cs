@@ -1,6 +1,6 @@
 using ClosedXML.Excel;
 
-namespace WinSightCs.Export;
+namespace At.Dorsazo.WinSight.Export;
 
 /// <summary>
 /// Writes redacted report snapshots as a native Excel workbook.

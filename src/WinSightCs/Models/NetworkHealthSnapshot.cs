@@ -1,4 +1,4 @@
-namespace WinSightCs.Models;
+namespace At.Dorsazo.WinSight.Models;
 
 /// <summary>
 /// Every field is display text, including the DNS server list.

@@ -1,4 +1,4 @@
-namespace WinSightCs.Models;
+namespace At.Dorsazo.WinSight.Models;
 
 /// <summary>
 /// Per-day counts; Date is used as given, with no time stripping here.

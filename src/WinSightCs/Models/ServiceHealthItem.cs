@@ -1,4 +1,4 @@
-namespace WinSightCs.Models;
+namespace At.Dorsazo.WinSight.Models;
 
 /// <summary>
 /// ExpectedRunning is supplied by the caller, not worked out from State.

@@ -1,4 +1,4 @@
-namespace WinSightCs.Models;
+namespace At.Dorsazo.WinSight.Models;
 
 /// <summary>
 /// Source records where the startup entry was found.

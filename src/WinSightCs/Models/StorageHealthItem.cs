@@ -1,4 +1,4 @@
-namespace WinSightCs.Models;
+namespace At.Dorsazo.WinSight.Models;
 
 /// <summary>
 /// SizeGiB is null when the size could not be read.

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace WinSightCs.Repair;
+namespace At.Dorsazo.WinSight.Repair;
 
 /// <summary>
 /// Ordered from least to most invasive repair action.

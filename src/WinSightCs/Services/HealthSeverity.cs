@@ -1,4 +1,4 @@
-namespace WinSightCs.Services;
+namespace At.Dorsazo.WinSight.Services;
 
 /// <summary>
 /// Unknown comes last, so it is separate from the graded levels.

@@ -85,7 +85,7 @@ public static class DiagnosticReportBuilder
         // failed scan, only the probe notice is printed.
         if (snapshot.DriverIssues.Count == 0)
         {
-            if (probes.Drivers == ProbeState.Complete)
+            if (probes.Drivers == ProbeState.Available)
                 sb.AppendLine("No Device Manager driver problems detected.");
         }
         else
@@ -101,7 +101,7 @@ public static class DiagnosticReportBuilder
         AppendProbeNotice(sb, probes.StartupItems, "Startup data");
         if (snapshot.StartupItems.Count == 0)
         {
-            if (probes.StartupItems == ProbeState.Complete)
+            if (probes.StartupItems == ProbeState.Available)
                 sb.AppendLine("No startup entries detected.");
         }
         else
@@ -153,7 +153,7 @@ public static class DiagnosticReportBuilder
     }
 
     /// <summary>
-    /// Complete, and any state not listed, yields null, which means no notice.
+    /// Available, and any state not listed, yields null, which means no notice.
     /// </summary>
     private static string? ProbeNoticeText(ProbeState state, string subject) => state switch
     {
@@ -183,7 +183,7 @@ public static class DiagnosticReportBuilder
         AppendProbeNotice(sb, state, "Event log data");
         if (events.Count == 0)
         {
-            if (state == ProbeState.Complete)
+            if (state == ProbeState.Available)
                 sb.AppendLine("None detected in this snapshot.");
             sb.AppendLine();
             return;

@@ -74,7 +74,7 @@ public sealed record ReportSnapshot(
         new(SystemDiskKeyPrefix + System.SystemDrive + ")", System.DiskSpaceC),
         new("Graphics", System.PrimaryGPU),
         new("Motherboard", System.Motherboard),
-        new("Battery", BatteryFormatter.Format(System.Battery.Percent, System.Battery.State, withLabel: true)),
+        new("Battery", BatteryFormatter.Format(System.Battery.Percent, System.Battery.State, includeState: true)),
         new("IP Address", System.IP),
         new("MAC Address", System.MAC),
         new("Last Windows Update", System.LastWindowsUpdate),

@@ -63,6 +63,12 @@ public static class DisplayValues
                 ("Physical disk", "Value_PhysicalDisk"),
                 ("N/A", "Value_NotApplicable")),
 
+            // The health word inside a disk-life cell such as "87.5% (Healthy)".
+            [ValueDomain.Health] = Map(
+                ("Healthy", "Value_Healthy"),
+                ("Warning", "Value_Warning"),
+                ("Unhealthy", "Value_Unhealthy")),
+
             [ValueDomain.Network] = Map(
                 ("Connected", "Value_Connected"),
                 ("Disconnected", "Value_Disconnected"),

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
+using System.IO;
 using System.Management;
 using Microsoft.Win32;
 using At.Dorsazo.WinSight.Models;

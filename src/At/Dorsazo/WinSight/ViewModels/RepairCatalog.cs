@@ -48,7 +48,7 @@ public sealed class RepairGroup
     /// </summary>
     public bool IsExpanded { get; internal set; } = true;
 
-    internal RepairGroup(string titleKey, IReadOnlyList<RepairItem> items, bool isSmartPanel)
+    internal RepairGroup(string titleKey, IReadOnlyList<RepairItem> items, bool isSmartPanel = false)
     {
         TitleKey = titleKey;
         // The group title text is also fixed at construction; a later language change leaves it

@@ -77,10 +77,10 @@ public sealed class RepairViewModel
             // The disk panel comes right after Diagnostics and uses the same admin filter as
             // ordinary actions.
             if (options.AdvancedMode
-                && category.Id == RepairActionCategoryId.Diagnostics
+                && category.Id == RepairCategoryId.Diagnostics
                 && (options.ShowAdminActions || !RepairActionCatalog.SmartDiskLifeRefresh.NeedsAdmin))
             {
-                loaded.Add(new RepairGroup("Repair_SmartPanel", [new RepairItem(RepairActionCatalog.SmartDiskLifeRefresh)], IsCustom: true));
+                loaded.Add(new RepairGroup("Repair_SmartPanel", [new RepairItem(RepairActionCatalog.SmartDiskLifeRefresh)], isSmartPanel: true));
             }
         }
 

@@ -166,7 +166,7 @@ public partial class DiagnosticsView : UserControl
         stack.Children.Add(BuildReliabilityCard(snapshot));
 
         var eventGrid = new UniformGrid();
-        Ui.AttachResponsiveColumns(eventGrid, 1060, minColumns: 1, maxColumns: 2);
+        Ui.AttachResponsiveColumns(eventGrid, 1060, narrow: 1, wide: 2);
         // Wrapping a card in Section lets expand/collapse redraw just that card without rebuilding
         // the page.
         eventGrid.Children.Add(Section(DiagnosticSection.Errors, () => BuildEventListCard(
@@ -179,7 +179,7 @@ public partial class DiagnosticsView : UserControl
         stack.Children.Add(eventGrid);
 
         var issueGrid = new UniformGrid();
-        Ui.AttachResponsiveColumns(issueGrid, 1060, minColumns: 1, maxColumns: 2);
+        Ui.AttachResponsiveColumns(issueGrid, 1060, narrow: 1, wide: 2);
         issueGrid.Children.Add(Section(DiagnosticSection.Crashes, () => BuildEventListCard(
             DiagnosticSection.Crashes, Loc.T("Diag_LatestCrashes"), snapshot.Crashes,
             snapshot.CrashCount7Days, probes.EventLogs, Loc.T("Diag_NoCrashes"))));
@@ -338,7 +338,7 @@ public partial class DiagnosticsView : UserControl
         });
         panel.Children.Add(row);
         var tiles = new UniformGrid { Margin = new Thickness(0, 12, 0, 0) };
-        Ui.AttachResponsiveColumns(tiles, 1050, minColumns: 2, maxColumns: 3);
+        Ui.AttachResponsiveColumns(tiles, 1050, narrow: 2, wide: 3);
         tiles.Children.Add(DiagnosticStatusTile(Loc.T("Diag_TilePerformance"), summary.Performance));
         tiles.Children.Add(DiagnosticStatusTile(Loc.T("Diag_TileCrashes"), summary.Crashes));
         tiles.Children.Add(DiagnosticStatusTile(Loc.T("Diag_TileDrivers"), summary.Drivers));
@@ -378,7 +378,7 @@ public partial class DiagnosticsView : UserControl
     {
         string Percent(double? value) => DisplayText.Value(DiagnosticHealthService.FormatPercent(value));
         var grid = new UniformGrid();
-        Ui.AttachResponsiveColumns(grid, 1060, minColumns: 2, maxColumns: 4);
+        Ui.AttachResponsiveColumns(grid, 1060, narrow: 2, wide: 4);
         grid.Children.Add(PerformanceCard(Loc.T("Diag_Cpu"), Percent(p.CpuPercent),
             DisplayText.Load(DiagnosticHealthService.DescribeLoad(p.CpuPercent, 80, 90))));
         // The usage line needs both used and total memory. If either is missing, the unknown-load
@@ -791,7 +791,7 @@ public partial class DiagnosticsView : UserControl
         titleGrid.Children.Add(badge);
         panel.Children.Add(titleGrid);
         var grid = new UniformGrid();
-        Ui.AttachResponsiveColumns(grid, 1040, minColumns: 2, maxColumns: 4);
+        Ui.AttachResponsiveColumns(grid, 1040, narrow: 2, wide: 4);
         grid.Children.Add(DiagnosticInfoTile(Loc.T("Field_IpAddress"), Network(network.IpAddress)));
         grid.Children.Add(DiagnosticInfoTile(Loc.T("Diag_Gateway"), Network(network.Gateway)));
         grid.Children.Add(DiagnosticInfoTile(Loc.T("Diag_Dns"), Network(network.DnsServers)));
@@ -826,7 +826,7 @@ public partial class DiagnosticsView : UserControl
         };
         panel.Children.Add(new TextBlock { Text = summaryText, Foreground = Ui.HealthBrush(severity), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
         var grid = new UniformGrid();
-        Ui.AttachResponsiveColumns(grid, 1060, minColumns: 2, maxColumns: 4);
+        Ui.AttachResponsiveColumns(grid, 1060, narrow: 2, wide: 4);
         // Tiles are drawn for every listed service whatever the probe state; the summary line
         // above carries the unknown case.
         foreach (var service in services)

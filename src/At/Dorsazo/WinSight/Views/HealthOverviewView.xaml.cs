@@ -138,8 +138,8 @@ public partial class HealthOverviewView : UserControl
         openBtn.Click += async (_, _) => await _model.RefreshCheckAsync(check.Id);
         actions.Children.Add(openBtn);
 
-        // Details are offered only when there is a page to open and the check is not Ok.
-        if (check.TargetPage != HealthTargetPage.None && check.Severity != HealthSeverity.Ok)
+        // Details are offered only when there is a page to open and the check is not Good.
+        if (check.TargetPage != AppPage.Home && check.Severity != HealthSeverity.Good)
         {
             Button targetBtn = Ui.CreateMiniButton(Loc.T("HealthUi_OpenDetails"));
             targetBtn.Margin = new Thickness(10, 0, 0, 0);
