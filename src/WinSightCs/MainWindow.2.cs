@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using WinSightCs.Services;
+using At.Dorsazo.WinSight.Services;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow
 {

@@ -23,9 +23,9 @@ using Microsoft.Win32;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using WinSightCs.Models;
-using WinSightCs.Services;
-namespace WinSightCs;
+using At.Dorsazo.WinSight.Models;
+using At.Dorsazo.WinSight.Services;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {

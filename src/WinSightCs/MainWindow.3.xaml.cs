@@ -8,8 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WinSightCs.Models;
-using WinSightCs.Services;
+using At.Dorsazo.WinSight.Models;
+using At.Dorsazo.WinSight.Services;
 using WpfApp = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
@@ -19,7 +19,7 @@ using WpfSize = System.Windows.Size;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {

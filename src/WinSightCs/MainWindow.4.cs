@@ -12,7 +12,7 @@ using System.Security.Principal;
 using System.ComponentModel;
 using Microsoft.Win32;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {

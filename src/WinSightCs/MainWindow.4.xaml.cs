@@ -7,11 +7,11 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Text.Json;
-using WinSightCs.Services;
+using At.Dorsazo.WinSight.Services;
 using WinSightCs.UI;
-using WinSightCs.Models;
+using At.Dorsazo.WinSight.Models;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {

@@ -19,7 +19,7 @@ using System.Windows.Media.Effects;
 using System.Threading.Tasks;
 using System.Threading.Channels;
 
-namespace WinSightCs
+namespace At.Dorsazo.WinSight
 {
     public partial class MainWindow : Window
     {

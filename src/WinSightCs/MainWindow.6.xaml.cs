@@ -5,9 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
-using WinSightCs.Services;
+using At.Dorsazo.WinSight.Services;
 
-namespace WinSightCs
+namespace At.Dorsazo.WinSight
 {
     public partial class MainWindow : Window
     {

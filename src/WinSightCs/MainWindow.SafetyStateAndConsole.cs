@@ -21,10 +21,10 @@ using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Brushes = System.Windows.Media.Brushes;
 using MessageBox = System.Windows.MessageBox;
-using WinSightCs;
-using WinSightCs.Views;
+using At.Dorsazo.WinSight;
+using At.Dorsazo.WinSight.Views;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow
 {

@@ -16,10 +16,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using WinSightCs.Repair;
-using WinSightCs.Services;
+using At.Dorsazo.WinSight.Repair;
+using At.Dorsazo.WinSight.Services;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {

@@ -8,10 +8,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using WinSightCs.Models;
-using WinSightCs.Services;
+using At.Dorsazo.WinSight.Models;
+using At.Dorsazo.WinSight.Services;
 
-namespace WinSightCs;
+namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {
