@@ -1,5 +1,7 @@
 using System.Windows;
 using WinSightCs.Services;
+using At.Dorsazo.WinSight;
+using At.Dorsazo.WinSight.Services;
 
 namespace WinSightCs;
 

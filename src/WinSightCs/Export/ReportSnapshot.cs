@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 using WinSightCs.Models;
+using At.Dorsazo.WinSight.Export;
 
 namespace WinSightCs.Export;
 
@@ -113,7 +114,7 @@ public static class ReportSnapshotBuilder
             WindowsDirectory: info?.WindowsDir ?? "Unknown",
             SystemRoot: info?.SystemRoot ?? "Unknown",
             OSArchitecture: info?.OsArch ?? "Unknown",
-            DeviceID: includeSensitive ? info?.DeviceGuid ?? "Unknown" : "[redacted by WinSight]",
+            DeviceGuid: includeSensitive ? info?.DeviceGuid ?? "Unknown" : "[redacted by WinSight]",
             DisplayVersion: info?.DisplayVersion ?? "Unknown");
 
         var systemSection = new SystemReportSection(

@@ -1,3 +1,5 @@
+using At.Dorsazo.WinSight.Models;
+
 namespace WinSightCs.Models;
 
 public sealed class DiagnosticSnapshot

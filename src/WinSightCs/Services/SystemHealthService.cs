@@ -1,5 +1,6 @@
 using System.Globalization;
 using WinSightCs.Models;
+using At.Dorsazo.WinSight.Services;
 
 namespace WinSightCs.Services;
 
