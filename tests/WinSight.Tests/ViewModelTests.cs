@@ -1,3 +1,4 @@
+using At.Dorsazo.WinSight.Localization;
 using At.Dorsazo.WinSight.Models;
 using At.Dorsazo.WinSight.Repair;
 using At.Dorsazo.WinSight.Services;
@@ -136,5 +137,25 @@ public class ViewModelTests
 
         Assert.Equal(["cancel"], prompts.Asked);
         Assert.False(model.IsRunning);
+    }
+
+    [Fact]
+    public void SavedLanguage_SelectsTheCatalogueAtStart()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("winsight-lang-").FullName, "ui-preferences.json");
+        UiPreferencesStore.Save(path, new UiPreferences { Language = Loc.ToPreference(UiLanguage.German) });
+        try
+        {
+            Loc.Language = Loc.FromPreference(UiPreferencesStore.Load(path).Language);
+
+            Assert.Equal(UiLanguage.German, Loc.Language);
+            Assert.Equal(Loc.Get("App_ErrorTitle", UiLanguage.German), Loc.T("App_ErrorTitle"));
+            Assert.NotEqual(Loc.English("App_ErrorTitle"), Loc.T("App_ErrorTitle"));
+        }
+        finally
+        {
+            Loc.Language = UiLanguage.English;
+            Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
+        }
     }
 }
