@@ -20,9 +20,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using ClosedXML.Excel;
 using Microsoft.Win32;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using At.Dorsazo.WinSight.Models;
 using At.Dorsazo.WinSight.Services;
 namespace At.Dorsazo.WinSight;
@@ -142,13 +139,14 @@ public partial class MainWindow : Window
 
     private void CopyDiagnosticReport()
     {
-        // Copy and export do nothing until a diagnostic snapshot exists.
-        if (_diagnosticSnapshot is null) return;
+        // Copy and export do nothing until a diagnostic snapshot exists. Both share the model's
+        // snapshot with the user, computer, network and device identifiers redacted.
+        if (_diagnosticsModel.Snapshot is not { } snapshot) return;
         try
         {
             // The clipboard can be held by another process and throw, so a failure is reported to
             // the user rather than crashing.
-            Clipboard.SetText(BuildDiagnosticTextReport(_diagnosticSnapshot));
+            Clipboard.SetText(Export.DiagnosticReportBuilder.ToPlainText(Export.DiagnosticRedactor.Redact(snapshot)));
         }
         catch (Exception ex)
         {
@@ -160,7 +158,7 @@ public partial class MainWindow : Window
 
     private void ExportDiagnosticReport()
     {
-        if (_diagnosticSnapshot is null) return;
+        if (_diagnosticsModel.Snapshot is not { } snapshot) return;
         var dialog = new SaveFileDialog
         {
             Title = T("Export diagnostic report"),
@@ -176,11 +174,7 @@ public partial class MainWindow : Window
             var extension = Path.GetExtension(dialog.FileName);
             // The format follows the extension of the chosen file name, not the selected filter;
             // any extension other than .json or .txt, including none, gives Markdown.
-            var content = extension.Equals(".json", StringComparison.OrdinalIgnoreCase)
-                ? JsonSerializer.Serialize(_diagnosticSnapshot, new JsonSerializerOptions { WriteIndented = true })
-                : extension.Equals(".txt", StringComparison.OrdinalIgnoreCase)
-                    ? BuildDiagnosticTextReport(_diagnosticSnapshot)
-                    : BuildDiagnosticMarkdownReport(_diagnosticSnapshot);
+            var content = Export.DiagnosticReportBuilder.ForFileExtension(Export.DiagnosticRedactor.Redact(snapshot), extension);
             // Written as UTF-8; WriteAllText overwrites an existing file, which the save dialog
             // already confirmed.
             File.WriteAllText(dialog.FileName, content, Encoding.UTF8);

@@ -11,7 +11,7 @@ public partial class MainWindow
 {
     /// <summary>
     /// Rebuilds the whole settings page from current state and hands it to SetPageContent. Every
-    /// control change is applied to the field and to _settings and saved immediately, so there is
+    /// control change is applied to the field and saved immediately, so there is
     /// no separate save step.
     /// </summary>
     private void ShowSettings()
@@ -67,16 +67,12 @@ public partial class MainWindow
             return combo;
         }
 
-        // Each link falls back to the built-in default when the stored value is not usable, so the
-        // about card always has something to show.
-        WinSightCs.Services.AppLinkSettings linkConfig = _settings.Links;
-        WinSightCs.Services.AppLinkSettings defaultLinkConfig = WinSightCs.Services.AppSettings.Default.Links;
-        string websiteUrl = NormalizeHttpUrl(ResolveConfigValue(linkConfig.Website, defaultLinkConfig.Website));
-        string gitlabUrl = NormalizeHttpUrl(ResolveConfigValue(linkConfig.GitLab, defaultLinkConfig.GitLab));
+        string websiteUrl = NormalizeHttpUrl(WebsiteLink);
+        string gitlabUrl = NormalizeHttpUrl(GitLabLink);
         // The support address is not passed through NormalizeHttpUrl, unlike the web links, and is
-        // handed as is to OpenUrlOrThrow and the clipboard.
-        string supportEmail = ResolveConfigValue(linkConfig.SupportEmail, defaultLinkConfig.SupportEmail);
-        string discordUrl = NormalizeHttpUrl(ResolveConfigValue(linkConfig.Discord, defaultLinkConfig.Discord));
+        // handed as is to OpenSupportMail and the clipboard.
+        string supportEmail = SupportEmailAddress;
+        string discordUrl = NormalizeHttpUrl(DiscordLink);
 
         StackPanel page = new() { Margin = new Thickness(16) };
         page.Children.Add(H2("Settings"));
@@ -142,9 +138,9 @@ public partial class MainWindow
         checkUpdatesButton.Height = 24;
         checkUpdatesButton.Margin = new Thickness(8, 0, 0, 0);
         // The tooltip text describes what the update check sends, so keep it in step with
-        // RefreshUpdateHintAsync if that changes.
+        // CheckForUpdatesManually if that changes.
         checkUpdatesButton.ToolTip = T("Check for updates") + "\n" + T("Checks the WinSight website after you click the button. Public GitLab releases are used only as a fallback. No device report or identifier is sent.");
-        checkUpdatesButton.Click += async (_, _) => await RefreshUpdateHintAsync(postButtonRunResult: true);
+        checkUpdatesButton.Click += (_, _) => CheckForUpdatesManually(checkUpdatesButton);
 
         var identityMetaPanel = new WrapPanel { Margin = new Thickness(0, 7, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         var versionPill = CreateTinyMetaPill("Version " + AppVersionLabel());
@@ -172,14 +168,14 @@ public partial class MainWindow
 
         Button emailButton = CreateIconActionButton("mail_24");
         emailButton.ToolTip = T("Email support");
-        emailButton.Click += (_, _) => OpenUrlOrThrow(supportEmail);
+        emailButton.Click += (_, _) => OpenSupportMail(supportEmail);
 
         Button discordQuickButton = CreateIconActionButton("link_24");
         // The Discord button stays visible but disabled when no link resolves, so the row keeps
         // its layout.
         discordQuickButton.ToolTip = string.IsNullOrWhiteSpace(discordUrl) ? T("No Discord link configured") : T("Open Discord");
         discordQuickButton.IsEnabled = !string.IsNullOrWhiteSpace(discordUrl);
-        discordQuickButton.Click += (_, _) => OpenUrlOrThrow(discordUrl);
+        discordQuickButton.Click += (_, _) => OpenDiscordLink(discordUrl);
 
         Button copySupportEmailButton = CreateAboutActionButton("Copy support email", () => CopyTextToClipboard(supportEmail));
         StackPanel quickActionsPanel = new();
@@ -266,6 +262,8 @@ public partial class MainWindow
         Border aboutCard = Card(aboutLayout);
         aboutCard.Padding = new Thickness(22, 18, 22, 18);
 
+        _aboutPlatformSummary = aboutPlatformSummary;
+        _aboutQuickActionsPanel = aboutQuickActionsPanel;
         // Sets the initial visibility of the platform summary; after that it is adjusted on every
         // window resize.
         UpdateAboutPlatformVisibility();
@@ -307,8 +305,7 @@ public partial class MainWindow
             _isDarkMode = ReferenceEquals(themeCombo.SelectedItem, darkText) || string.Equals(themeCombo.SelectedItem?.ToString(), "Dark", StringComparison.OrdinalIgnoreCase);
             // Saving happens before ApplyThemeColors, so the stored theme is already updated if
             // repainting fails.
-            _settings.IsDarkMode = _isDarkMode;
-            SaveAppSettings();
+            SaveUiPreferences();
             ApplyThemeColors();
         };
 
@@ -329,12 +326,8 @@ public partial class MainWindow
             // Same matching as the theme combo: the translated item by reference, or the English
             // word.
             _isProMode = ReferenceEquals(modeCombo.SelectedItem, advText) || string.Equals(modeCombo.SelectedItem?.ToString(), "Advanced", StringComparison.OrdinalIgnoreCase);
-            // Mode is stored as the fixed English words "Advanced" or "Basic", whatever the UI
-            // language is.
-            _settings.Mode = _isProMode ? "Advanced" : "Basic";
-            SaveAppSettings();
-            UpdateCoachBrew();
-            RefreshVisibility();
+            SaveUiPreferences();
+            UpdateModeHint();
             RenderNav();
             // The page is rebuilt because the About card shows the mode. This recursive rebuild
             // replaces the current combo, so the handler does not fire again for the same change.
@@ -358,8 +351,7 @@ public partial class MainWindow
             string selectedLanguage = langCombo.SelectedItem?.ToString() ?? englishText;
             // Only the fixed values "Deutsch" or "English" are stored, never the displayed label.
             _language = selectedLanguage is germanText ? "Deutsch" : "English";
-            _settings.Language = _language;
-            SaveAppSettings();
+            SaveUiPreferences();
             UpdateLanguageToggle();
             // A full Render is done rather than ShowSettings because a language change affects
             // every visible string, not just this page.
@@ -404,8 +396,8 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center
         };
         // The dry-run checkbox sets both the current session flag and the saved default.
-        dryRun.Checked += (_, _) => { _dryRunMode = true; _settings.AllowDryRunDefault = true; SaveAppSettings(); };
-        dryRun.Unchecked += (_, _) => { _dryRunMode = false; _settings.AllowDryRunDefault = false; SaveAppSettings(); };
+        dryRun.Checked += (_, _) => { _dryRunMode = true; SaveUiPreferences(); };
+        dryRun.Unchecked += (_, _) => { _dryRunMode = false; SaveUiPreferences(); };
 
         CheckBox confirmRisky = new()
         {
@@ -415,8 +407,8 @@ public partial class MainWindow
             Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
             VerticalAlignment = VerticalAlignment.Center
         };
-        confirmRisky.Checked += (_, _) => { _confirmRiskyActions = true; _settings.ConfirmRiskyActions = true; SaveAppSettings(); };
-        confirmRisky.Unchecked += (_, _) => { _confirmRiskyActions = false; _settings.ConfirmRiskyActions = false; SaveAppSettings(); };
+        confirmRisky.Checked += (_, _) => { _confirmRiskyActions = true; SaveUiPreferences(); };
+        confirmRisky.Unchecked += (_, _) => { _confirmRiskyActions = false; SaveUiPreferences(); };
 
         CheckBox showAdminChecks = new()
         {
@@ -425,10 +417,9 @@ public partial class MainWindow
             Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
             VerticalAlignment = VerticalAlignment.Center
         };
-        // Showing or hiding admin-only actions changes what is visible and which results can be
-        // navigated, so both are refreshed after saving.
-        showAdminChecks.Checked += (_, _) => { _showAdminChecks = true; _settings.ShowAdminRequiredActions = true; SaveAppSettings(); RefreshVisibility(); ApplyResultNavigationState(); };
-        showAdminChecks.Unchecked += (_, _) => { _showAdminChecks = false; _settings.ShowAdminRequiredActions = false; SaveAppSettings(); RefreshVisibility(); ApplyResultNavigationState(); };
+        // The repair page applies these filters when it is next rendered, so saving is enough.
+        showAdminChecks.Checked += (_, _) => { _showAdminChecks = true; SaveUiPreferences(); };
+        showAdminChecks.Unchecked += (_, _) => { _showAdminChecks = false; SaveUiPreferences(); };
 
         CheckBox showRisky = new()
         {
@@ -437,8 +428,8 @@ public partial class MainWindow
             Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
             VerticalAlignment = VerticalAlignment.Center
         };
-        showRisky.Checked += (_, _) => { _showRiskyActions = true; _settings.ShowRiskyActions = true; SaveAppSettings(); RefreshVisibility(); ApplyResultNavigationState(); };
-        showRisky.Unchecked += (_, _) => { _showRiskyActions = false; _settings.ShowRiskyActions = false; SaveAppSettings(); RefreshVisibility(); ApplyResultNavigationState(); };
+        showRisky.Checked += (_, _) => { _showRiskyActions = true; SaveUiPreferences(); };
+        showRisky.Unchecked += (_, _) => { _showRiskyActions = false; SaveUiPreferences(); };
 
         var safetyGrid = new UniformGrid
         {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
+using At.Dorsazo.WinSight.Localization;
 using At.Dorsazo.WinSight.Models;
 using At.Dorsazo.WinSight.Services;
 using WpfApp = System.Windows.Application;
@@ -120,7 +121,7 @@ public partial class MainWindow : Window
         titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         titleRow.Children.Add(new TextBlock
         {
-            Text = T(check.Title),
+            Text = DisplayText.HealthTitle(check.Id),
             FontWeight = FontWeights.SemiBold,
             Foreground = ThemeBrush("PrimaryTextBrush", "#F3F7F4"),
             VerticalAlignment = WpfVerticalAlignment.Center
@@ -145,7 +146,7 @@ public partial class MainWindow : Window
 
         content.Children.Add(new TextBlock
         {
-            Text = T(check.Summary),
+            Text = DisplayText.Health(check.Summary),
             Margin = new Thickness(0, 8, 0, 0),
             Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
             TextWrapping = TextWrapping.Wrap
@@ -167,14 +168,14 @@ public partial class MainWindow : Window
         // Per-card refresh uses the same guard as the scan button, so a single area is never
         // refreshed while a full scan or the initial load is in progress.
         refresh.IsEnabled = !_systemInfoLoading && !_healthScanRunning;
-        // The handler captures check.Key, not the result object, so the refresh targets the area
+        // The handler captures check.Id, not the result object, so the refresh targets the area
         // even after the results are replaced.
-        refresh.Click += async (_, _) => await RefreshHealthAreaAsync(check.Key);
+        refresh.Click += async (_, _) => await _healthModel.RefreshCheckAsync(check.Id);
         actions.Children.Add(refresh);
 
         // Open details appears only for checks that are not Good and that point to a page other
         // than home; a Good check gets only Refresh.
-        if (check.TargetPage != "home" && check.Severity != HealthSeverity.Good)
+        if (check.TargetPage != AppPage.Home && check.Severity != HealthSeverity.Good)
         {
             var open = CreateMiniButton("Open details");
             open.Margin = new Thickness(10, 0, 0, 0);
@@ -279,11 +280,11 @@ public partial class MainWindow : Window
 
         // The completion time is shown only after a scan has recorded one; before that the line is
         // left out instead of showing an empty time.
-        if (_lastHealthScanAt.HasValue)
+        if (_healthModel.LastScanAt.HasValue)
         {
             summaryText.Children.Add(new TextBlock
             {
-                Text = $"{T("Completed")}: {_lastHealthScanAt:HH:mm:ss}",
+                Text = $"{T("Completed")}: {_healthModel.LastScanAt:HH:mm:ss}",
                 Margin = new Thickness(0, 4, 0, 0),
                 Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
                 FontSize = 11.5
@@ -323,7 +324,7 @@ public partial class MainWindow : Window
             {
                 panel.Children.Add(new TextBlock
                 {
-                    Text = $"{T(recommendation.Title)}: {T(recommendation.Recommendation)}",
+                    Text = $"{DisplayText.HealthTitle(recommendation.Id)}: {DisplayText.Health(recommendation.Recommendation)}",
                     Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
                     TextWrapping = TextWrapping.Wrap,
                     VerticalAlignment = WpfVerticalAlignment.Center,
@@ -375,21 +376,16 @@ public partial class MainWindow : Window
         // changing these numbers.
         switch (check.TargetPage)
         {
-            case "windows":
+            case AppPage.Windows:
                 Nav.SelectedIndex = 1;
                 break;
-            case "system":
+            case AppPage.System:
                 Nav.SelectedIndex = 2;
                 break;
-            case "repair":
-                // The repair page receives a section title to focus; keys other than updates and
+            case AppPage.Repair:
+                // The repair page receives an action title to focus; checks other than updates and
                 // events clear it to null so a focus from an earlier visit does not linger.
-                _repairFocusTitle = check.Key switch
-                {
-                    "updates" => "Recent installed updates",
-                    "events" => "Recent Critical Events",
-                    _ => null
-                };
+                _repairModel.RequestFocus(Repair.RepairRules.HealthFocusTitle(check.Id), afterRelaunch: false);
                 Nav.SelectedIndex = 4;
                 break;
             default:
@@ -450,14 +446,14 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 10),
             TextWrapping = TextWrapping.Wrap
         });
-        panel.Children.Add(BuildHealthOverview());
+        panel.Children.Add(new Views.HealthOverviewView(_healthModel, this));
 
         panel.Children.Add(SectionTitle("System Overview"));
         var overview = new UniformGrid { Columns = ActualWidth <= 1040 ? 1 : 2 };
         overview.Children.Add(Card(Field("Activation", ActivationLine())));
         overview.Children.Add(Card(Field("Windows Build", _info?.OsBuild ?? _info?.BuildLab)));
         overview.Children.Add(Card(Field("System Drive", DiskCSummary())));
-        overview.Children.Add(Card(Field("Last Windows Update", _info?.LastWindowsUpdate ?? "Unknown")));
+        overview.Children.Add(Card(Field("Last Windows Update", DisplayText.Date(_info?.LastWindowsUpdate))));
         overview.Children.Add(Card(Field("Uptime", _info?.Uptime ?? "Unknown")));
         // Each part falls back on its own, so missing data reads as "Unknown% - Unknown".
         overview.Children.Add(Card(Field("Battery", (_info?.BatteryPercentage ?? "Unknown") + "% - " + (_info?.BatteryState ?? "Unknown"))));
@@ -488,7 +484,7 @@ public partial class MainWindow : Window
         panel.Children.Add(H2("Windows Info"));
         panel.Children.Add(Card(Field("Current User", _info?.UserName)));
         panel.Children.Add(Card(Field("Edition ID", _info?.EditionId)));
-        panel.Children.Add(Card(Field("Install Date", _info?.InstallDate)));
+        panel.Children.Add(Card(Field("Install Date", DisplayText.Date(_info?.InstallDate))));
         panel.Children.Add(Card(Field("OS Architecture", _info?.OsArch)));
         panel.Children.Add(Card(Field("Computer Name", _info?.ComputerName)));
         panel.Children.Add(Card(Field("Windows Directory", _info?.WindowsDir)));

@@ -370,7 +370,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Colour values for the dark theme, keyed by resource name, as "#RRGGBB" strings. The light
-    /// table uses exactly the same twenty keys. Add, remove or rename a key in both tables together
+    /// table uses exactly the same keys. Add, remove or rename a key in both tables together
     /// so either theme supplies a value for every brush name.
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> DarkThemeColors = new Dictionary<string, string>
@@ -395,6 +395,13 @@ public partial class MainWindow : Window
         ["GridHeaderBrush"] = "#32383B",
         ["ConsoleBackgroundBrush"] = "#202426",
         ["ConsoleForegroundBrush"] = "#B6F0CC",
+        ["HealthGoodBrush"] = "#86EFAC",
+        ["HealthAttentionBrush"] = "#FCD34D",
+        ["HealthActionNeededBrush"] = "#FCA5A5",
+        ["HealthUnknownBrush"] = "#D4DDD8",
+        ["AdminBadgeBackgroundBrush"] = "#312916",
+        ["AdminBadgeTextBrush"] = "#FCD34D",
+        ["NeutralBadgeBackgroundBrush"] = "#1F2430",
     };
 
     /// <summary>
@@ -424,35 +431,14 @@ public partial class MainWindow : Window
         ["GridHeaderBrush"] = "#E5EFE9",
         ["ConsoleBackgroundBrush"] = "#FFFFFF",
         ["ConsoleForegroundBrush"] = "#267A4D",
+        ["HealthGoodBrush"] = "#15803D",
+        ["HealthAttentionBrush"] = "#B45309",
+        ["HealthActionNeededBrush"] = "#B91C1C",
+        ["HealthUnknownBrush"] = "#64748B",
+        ["AdminBadgeBackgroundBrush"] = "#FEF3C7",
+        ["AdminBadgeTextBrush"] = "#92400E",
+        ["NeutralBadgeBackgroundBrush"] = "#E2E8F0",
     };
-
-    /// <summary>
-    /// User preferences as stored and read back. Every field is nullable, so a stored file that
-    /// lacks a property deserialises to null rather than false. This lets "never set" be told apart
-    /// from an explicit "off" and filled with a default.
-    /// </summary>
-    private sealed class UiPreferences
-    {
-        public bool? DryRunMode { get; set; }
-        public bool? ConfirmRiskyActions { get; set; }
-        public bool? ShowAdminChecks { get; set; }
-        public bool? ShowRiskyActions { get; set; }
-        /// <summary>
-        /// Holds the Basic/Advanced choice; true means Advanced.
-        /// </summary>
-        public bool? IsProMode { get; set; }
-        public bool? IsDarkMode { get; set; }
-        /// <summary>
-        /// A free string. Any value that is null or not recognised has to be treated as a fallback
-        /// by whoever reads it.
-        /// </summary>
-        public string? Language { get; set; }
-        /// <summary>
-        /// Remembered folder for export dialogs. It may be null, or may name a folder that no
-        /// longer exists.
-        /// </summary>
-        public string? LastExportDirectory { get; set; }
-    }
 
     /// <summary>
     /// Help text and flags for one diagnostic or repair command, used for the explanation view.

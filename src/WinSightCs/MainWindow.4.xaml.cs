@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Text.Json;
 using At.Dorsazo.WinSight.Services;
-using WinSightCs.UI;
 using At.Dorsazo.WinSight.Models;
 
 namespace At.Dorsazo.WinSight;

@@ -23,7 +23,7 @@ namespace At.Dorsazo.WinSight
 {
     public partial class MainWindow : Window
     {
-        private System.Windows.Controls.Button CreateIconActionButton(string iconResourceKey, bool emphasize)
+        private System.Windows.Controls.Button CreateIconActionButton(string iconResourceKey, bool emphasize = false)
         {
             Brush iconBrush = emphasize ? ThemeBrush("ButtonForegroundBrush", "#102015") : ThemeBrush("PrimaryTextBrush", "#F3F7F4");
             Brush background = emphasize ? ThemeBrush("ButtonBgBrush", "#86E0B2") : ThemeBrush("InputBackgroundBrush", "#2B3033");
@@ -164,7 +164,7 @@ namespace At.Dorsazo.WinSight
         {
             // Each key gets a new brush object, so anything that took the old brush instance
             // directly through ThemeBrush keeps its old color until it is rebuilt.
-            Resources[resourceKey] = new SolidColorBrush(ParseColor(colorValue));
+            Application.Current.Resources[resourceKey] = new SolidColorBrush(ParseColor(colorValue));
         }
 
         private Brush ThemeBrush(string resourceKey, string fallbackColor)

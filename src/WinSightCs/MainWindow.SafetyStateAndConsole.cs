@@ -14,7 +14,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Diagnostics;
 using System.Security.Principal;
-using WinSightCs.Windows;
 using UserControl = System.Windows.Controls.UserControl;
 using Path = System.IO.Path;
 using Color = System.Windows.Media.Color;
@@ -22,6 +21,7 @@ using ColorConverter = System.Windows.Media.ColorConverter;
 using Brushes = System.Windows.Media.Brushes;
 using MessageBox = System.Windows.MessageBox;
 using At.Dorsazo.WinSight;
+using At.Dorsazo.WinSight.Localization;
 using At.Dorsazo.WinSight.Views;
 
 namespace At.Dorsazo.WinSight;
@@ -178,7 +178,7 @@ public partial class MainWindow
 
         var safe = (line ?? string.Empty) + "\r\n";
         // The text buffer is filled even before the console control exists, so output is kept.
-        _consoleLog.Append(safe);
+        _repairModel.AppendLine(line ?? string.Empty);
 
         if (_console is null)
             return;
@@ -200,6 +200,16 @@ public partial class MainWindow
         if (_activeRepairCts is null)
             return;
 
+        if (ConfirmCancel())
+        {
+            // Cancel only signals the token. Cleanup happens in the finally of the task that owns
+            // it.
+            _activeRepairCts.Cancel();
+        }
+    }
+
+    private bool ConfirmCancel()
+    {
         // Most servicing commands should be allowed to finish. Still, give the user a
         // clear, explicit cancel action for trace/diagnostic commands and stuck tasks.
         var confirm = System.Windows.MessageBox.Show(
@@ -208,12 +218,7 @@ public partial class MainWindow
             System.Windows.MessageBoxButton.YesNo,
             System.Windows.MessageBoxImage.Warning);
 
-        if (confirm == System.Windows.MessageBoxResult.Yes)
-        {
-            // Cancel only signals the token. Cleanup happens in the finally of the task that owns
-            // it.
-            _activeRepairCts.Cancel();
-        }
+        return confirm == System.Windows.MessageBoxResult.Yes;
     }
     private void SetRepairUiBusy(bool busy)
     {
@@ -311,7 +316,7 @@ public partial class MainWindow
 
     private void PromptAdminRelaunch(string actionTitle, bool resumeRepairAction = true)
     {
-        var dialog = new WinSightCs.Views.ElevationPromptWindow(actionTitle, IsGerman) { Owner = this };
+        var dialog = new Views.ElevationPromptWindow(actionTitle) { Owner = this };
         _ = dialog.ShowDialog();
         if (!dialog.ShouldRestartAsAdmin)
         {
@@ -428,14 +433,10 @@ public partial class MainWindow
 
         _activeRepairCts = new CancellationTokenSource();
         SetRepairUiBusy(true);
-        SetRepairStatus($"Status: Running {help.Title}...");
         Services.ProcessRunResult result;
         try
         {
             result = await RunCmd(action, _activeRepairCts.Token);
-            SetRepairStatus(result.Succeeded
-                ? $"Status: {help.Title} completed successfully"
-                : $"Status: {help.Title} did not complete successfully (exit {result.ExitCode})");
         }
         finally
         {
@@ -460,13 +461,13 @@ public partial class MainWindow
     private CommandHelpInfo BuildHelpInfo(Repair.RepairAction action) => new()
     {
         Title = action.Title,
-        What = action.Tip,
-        WhenToUse = action.WhenToUse,
-        HeadsUp = action.HeadsUp,
+        What = RepairTexts.Tip(action),
+        WhenToUse = RepairTexts.WhenToUse(action),
+        HeadsUp = RepairTexts.HeadsUp(action),
         NeedsAdmin = action.NeedsAdmin,
         MayNeedReboot = action.MayNeedReboot,
         IsRisky = action.IsRisky,
-        Runtime = action.Runtime,
+        Runtime = RepairTexts.Runtime(action.Runtime),
         CommandLine = action.CommandLine
     };
 
@@ -474,7 +475,7 @@ public partial class MainWindow
     {
         var help = BuildHelpInfo(action);
         var title = action.Title;
-        var tip = action.Tip;
+        var tip = help.What;
 
         // A filtered-out action gets no tile, button or search entry, so it cannot be found
         // through search.
@@ -589,138 +590,15 @@ public partial class MainWindow
             }
 
             tileBorder.Child = tileStack;
-            // The search text uses the untranslated action fields together with the risk label.
-            _repairActionTiles.Add((tileBorder, $"{action.Title} {action.Tip} {action.WhenToUse} {action.HeadsUp} {action.RiskLabel}"));
+            // The search text uses the untranslated title, the help texts and the risk level.
+            _repairActionTiles.Add((tileBorder, $"{action.Title} {help.What} {help.WhenToUse} {help.HeadsUp} {action.RiskLevel}"));
             parent.Children.Add(tileBorder);
         }
     }
 
     private async Task<Services.ProcessRunResult> RunCmd(Repair.RepairAction action, CancellationToken cancellationToken)
     {
-        return await Repair.RepairActionRunner.RunAsync(action, AppendConsoleLine, cancellationToken);
-    }
-
-    private async Task RefreshDiskLifeAsync(bool userTriggered = false)
-    {
-        if (_diskLifeGrid is null)
-        {
-            return;
-        }
-
-        // This shares the gate and the token source with repair actions, so a disk refresh and a
-        // repair command can never run at the same time and the Cancel button stops either of
-        // them.
-        if (!await _repairGate.WaitAsync(0))
-        {
-            SetRepairStatus("Status: Another task is already running");
-            return;
-        }
-
-        _activeRepairCts = new CancellationTokenSource();
-        SetRepairUiBusy(true);
-        try
-        {
-            SetRepairStatus("Status: Refreshing SMART / disk life data...");
-            if (userTriggered)
-            {
-                AppendConsoleLine("[SMART] Refresh started");
-                Services.DiagnosticsLog.Info("SMART refresh started");
-            }
-
-            // Primary method: full reliability counters
-            const string primaryCommand =
-                "try { " +
-                "$d = Get-PhysicalDisk | Get-StorageReliabilityCounter | Select FriendlyName,PowerOnHours,Wear,PercentLifeRemaining,NVMePercentUsed; " +
-                "if ($d) { $d | ConvertTo-Json -Compress } else { '[]' } " +
-                "} catch { '[]' }";
-
-            AppendConsoleLine("[SMART] Primary method: Get-PhysicalDisk + Get-StorageReliabilityCounter");
-            var raw = (await Services.ProcessRunner.RunCaptureAsync(
-                "powershell",
-                $"-NoProfile -Command \"{primaryCommand}\"",
-                TimeSpan.FromSeconds(120),
-                _activeRepairCts.Token)).Output;
-
-            // A null or blank output becomes "[]", which parses to zero rows and leads to the
-            // fallback query instead of an exception.
-            raw = (raw ?? string.Empty).Trim();
-            if (string.IsNullOrWhiteSpace(raw))
-                raw = "[]";
-
-            var rows = ParseDiskLifeRows(raw);
-
-            // Check whether life data actually came through
-            var anyDataFound = rows.Any(r => HasMetricValue(r.Used) || HasMetricValue(r.Life));
-
-            // The primary grid is shown only when there is at least one row and at least one disk
-            // has a Used or Life value. Otherwise the grid is overwritten by the fallback rows
-            // below, even if they are empty.
-            if (rows.Count > 0 && anyDataFound)
-            {
-                _diskLifeGrid.ItemsSource = rows;
-                SetRepairStatus(_isAdmin
-                    ? "Status: SMART / life data updated (Administrator mode)"
-                    : "Status: SMART / life data updated (Standard user mode)");
-                AppendConsoleLine($"[SMART] Primary method returned {rows.Count} disk entries.");
-                Services.DiagnosticsLog.Info($"SMART primary method returned {rows.Count} disk entries with usable metrics.");
-                AppendConsoleLine(string.Empty);
-                return;
-            }
-
-            // Fallback method: basic disk health status
-            AppendConsoleLine("[SMART] Detailed life metrics were not exposed by this controller. Loading fallback disk status...");
-            SetRepairStatus("Status: SMART life % unavailable, loading fallback disk status...");
-
-            const string fallbackCommand =
-                "try { " +
-                "$d = Get-CimInstance Win32_DiskDrive | Select-Object Model,Status; " +
-                "if ($d) { $d | ConvertTo-Json -Compress } else { '[]' } " +
-                "} catch { '[]' }";
-
-            var fallbackRaw = (await Services.ProcessRunner.RunCaptureAsync(
-                "powershell",
-                $"-NoProfile -Command \"{fallbackCommand}\"",
-                TimeSpan.FromSeconds(60),
-                _activeRepairCts.Token)).Output;
-
-            fallbackRaw = (fallbackRaw ?? string.Empty).Trim();
-            if (string.IsNullOrWhiteSpace(fallbackRaw))
-                fallbackRaw = "[]";
-
-            var fallback = ParseDiskFallbackRows(fallbackRaw);
-            // The fallback list is assigned even when it is empty, which clears any rows left from
-            // an earlier refresh.
-            _diskLifeGrid.ItemsSource = fallback;
-
-            if (fallback.Count > 0)
-            {
-                SetRepairStatus("Status: Basic disk status loaded (SMART life % not exposed)");
-                AppendConsoleLine($"[SMART] Fallback loaded {fallback.Count} disk entries (status only). This is common for some NVMe/controller combinations.");
-                Services.DiagnosticsLog.Info($"SMART fallback loaded {fallback.Count} disk entries.");
-            }
-            else
-            {
-                SetRepairStatus("Status: Disk health provider unavailable on this machine");
-                AppendConsoleLine("[SMART] Windows did not return disk life or basic disk status data. The disk can still be healthy; the provider may simply be unavailable.");
-                Services.DiagnosticsLog.Warning("SMART refresh returned no primary or fallback disk rows.");
-            }
-
-            AppendConsoleLine(string.Empty);
-        }
-        catch (Exception ex)
-        {
-            SetRepairStatus("Status: Disk life refresh failed");
-            Services.DiagnosticsLog.Error("SMART refresh failed", ex);
-            AppendConsoleLine("[SMART] Refresh failed: " + ex.Message);
-            AppendConsoleLine(string.Empty);
-        }
-        finally
-        {
-            _activeRepairCts.Dispose();
-            _activeRepairCts = null;
-            _ = _repairGate.Release();
-            SetRepairUiBusy(false);
-        }
+        return await Repair.RepairActionRunner.RunAsync(action, AppendConsoleLine, null, cancellationToken);
     }
 
     private List<DiskLifeRow> ParseDiskFallbackRows(string json)
@@ -744,7 +622,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            WinSightCs.Services.DiagnosticsLog.Warning("Fallback disk-health JSON could not be parsed: " + ex.Message);
+            Services.DiagnosticsLog.Warning("Fallback disk-health JSON could not be parsed: " + ex.Message);
         }
 
         return rows;

@@ -65,189 +65,11 @@ public partial class MainWindow : Window
     // ============================================================
     private void ShowRepair()
     {
-        // The page is rebuilt from scratch on every call, so these registries are emptied first.
-        // Otherwise they would keep controls from the previous build alongside the new ones.
-        _repairActionButtons.Clear();
-        _repairActionTiles.Clear();
-        _repairCategories.Clear();
-
-        var page = new StackPanel { Margin = new Thickness(16) };
-        string adminNote = _isAdmin
-            ? "All diagnostic and repair actions are available."
-            : "Admin-required actions are dimmed. Use Restart as Admin in the top bar when needed.";
-
-        Button adminInfo = CreateInlineInfoButton(adminNote, "Diagnose & Repair");
-        adminInfo.Margin = new Thickness(8, 0, 0, 0);
-
-        var titleRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        titleRow.Children.Add(new TextBlock
-        {
-            Text = T("Diagnose & Repair"),
-            FontSize = 24,
-            FontWeight = FontWeights.Bold,
-            Foreground = ThemeBrush("PrimaryTextBrush", "#F3F7F4"),
-            VerticalAlignment = VerticalAlignment.Center
-        });
-        titleRow.Children.Add(adminInfo);
-        titleRow.Margin = new Thickness(0, 0, 0, 14);
-        page.Children.Add(titleRow);
-
-        var searchPanel = new StackPanel();
-        searchPanel.Children.Add(new TextBlock
-        {
-            Text = T("Search diagnostics and repairs"),
-            FontSize = 14,
-            FontWeight = FontWeights.SemiBold,
-            Foreground = ThemeBrush("PrimaryTextBrush", "#F3F7F4")
-        });
-        searchPanel.Children.Add(new TextBlock
-        {
-            Text = T("Filter the actions below by name or purpose."),
-            Margin = new Thickness(0, 3, 0, 0),
-            Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
-            TextWrapping = TextWrapping.Wrap
-        });
-
-        var search = new TextBox
-        {
-            ToolTip = T("Search diagnostics and repairs"),
-            Padding = new Thickness(36, 8, 10, 8),
-            Background = ThemeBrush("InputBackgroundBrush", "#252A2D"),
-            Foreground = ThemeBrush("PrimaryTextBrush", "#F3F7F4"),
-            BorderBrush = ThemeBrush("CardBorderBrush", "#4E585D")
-        };
-        // Filtering runs on every text change, not on Enter.
-        search.TextChanged += (_, _) => ApplyRepairSearch(search.Text);
-
-        var searchGrid = new Grid { Margin = new Thickness(0, 9, 0, 0) };
-        searchGrid.Children.Add(search);
-        searchGrid.Children.Add(new Viewbox
-        {
-            Width = 16,
-            Height = 16,
-            Margin = new Thickness(11, 0, 0, 0),
-            HorizontalAlignment = HorizontalAlignment.Left,
-            VerticalAlignment = VerticalAlignment.Center,
-            IsHitTestVisible = false,
-            Child = CreateVectorIcon("search_24", 16, ThemeBrush("SecondaryTextBrush", "#D4DDD8"))
-        });
-
-        searchPanel.Children.Add(searchGrid);
-        _repairSearchFeedback = new TextBlock
-        {
-            Visibility = Visibility.Collapsed,
-            Margin = new Thickness(0, 7, 0, 0),
-            Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
-            FontWeight = FontWeights.SemiBold
-        };
-        searchPanel.Children.Add(_repairSearchFeedback);
-        page.Children.Add(Card(searchPanel));
-
-        _repairStatusText = new TextBlock
-        {
-            Visibility = Visibility.Collapsed,
-            Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
-            Margin = new Thickness(0, 2, 6, 10),
-            VerticalAlignment = VerticalAlignment.Center,
-            TextWrapping = TextWrapping.Wrap
-        };
-        page.Children.Add(_repairStatusText);
-
-        _console = new TextBox
-        {
-            IsReadOnly = true,
-            AcceptsReturn = true,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            MinHeight = 150,
-            MaxHeight = 280,
-            TextWrapping = TextWrapping.Wrap,
-            Background = ThemeBrush("ConsoleBackgroundBrush", "#0c101a"),
-            Foreground = ThemeBrush("ConsoleForegroundBrush", "#BDECCF"),
-            BorderBrush = ThemeBrush("CardBorderBrush", "#4E585D"),
-            BorderThickness = new Thickness(1),
-            FontFamily = new FontFamily("Consolas")
-        };
-        // _console is a new TextBox on each rebuild. Its text is restored from the _consoleLog
-        // buffer so that output written earlier survives navigation.
-        _console.Text = _consoleLog.ToString();
-        // Moving the caret to the end and scrolling there makes the newest log lines visible, not
-        // the top of the buffer.
-        _console.CaretIndex = _console.Text.Length;
-        _console.ScrollToEnd();
-
-        bool anyActions = false;
-        foreach (RepairActionCategory category in RepairActionCatalog.GetCategories(_isProMode))
-        {
-            UniformGrid categoryActions = CreateCommandMatrix();
-            foreach (RepairAction action in category.Actions)
-            {
-                AddCmdActionItem(categoryActions, action);
-            }
-            // The |= keeps anyActions true once any category has added something. A later empty
-            // category cannot reset it.
-            anyActions |= AddCategoryIfAnyActions(page, category.Title, categoryActions, true, true);
-
-            // In pro mode the SMART panel is inserted directly after the "storage-health"
-            // category, so it shows up inside the storage section of the page.
-            if (_isProMode && category.Key == "storage-health")
-            {
-                anyActions |= AddSmartDiskLifePanel(page);
-            }
-        }
-
-        // This card appears only when no category and no SMART panel returned true, for example
-        // when every action is filtered out.
-        if (!anyActions)
-        {
-            page.Children.Add(Card(new TextBlock
-            {
-                Text = "No checks found for the current filters.",
-                Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
-                TextWrapping = TextWrapping.Wrap
-            }));
-        }
-
-        var consoleButtonRow = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 10, 0, 0)
-        };
-
-        var clearButton = new Button { Content = "Clear Console" };
-        ApplyPrimaryButtonStyle(clearButton);
-        clearButton.Margin = new Thickness(0, 0, 8, 0);
-        clearButton.Click += (_, _) => ClearConsoleLog();
-
-        _cancelRepairButton = new Button { Content = "Cancel running task" };
-        // Cancel starts enabled only while a repair is running, meaning _activeRepairCts is set.
-        // This keeps the correct state after the page is rebuilt mid-task.
-        _cancelRepairButton.IsEnabled = _activeRepairCts is not null;
-        ApplyPrimaryButtonStyle(_cancelRepairButton);
-        _cancelRepairButton.Margin = new Thickness(0, 0, 8, 0);
-        _cancelRepairButton.Click += (_, _) => CancelActiveRepair();
-
-        var saveButton = new Button { Content = "Save Log" };
-        ApplyPrimaryButtonStyle(saveButton);
-        saveButton.Margin = new Thickness(0);
-        saveButton.Click += (_, _) => SaveConsoleLog();
-
-        // The cancel button is added first, so it sits leftmost in the right-aligned row even
-        // though it is created after Clear.
-        consoleButtonRow.Children.Add(_cancelRepairButton);
-        consoleButtonRow.Children.Add(clearButton);
-        consoleButtonRow.Children.Add(saveButton);
-
-        var consoleCardPanel = new StackPanel();
-        consoleCardPanel.Children.Add(_console);
-        consoleCardPanel.Children.Add(consoleButtonRow);
-        AddCategoryIfAnyActions(page, "Console Log", consoleCardPanel, false, true);
-
-        SetPageContent(page);
-        // Busy state is reapplied after SetPageContent because all action buttons are new
-        // instances. Without this, a running task would leave freshly built buttons enabled.
-        SetRepairUiBusy(_activeRepairCts is not null);
-        FocusRepairActionIfRequested();
+        _repairView.Render();
+        ShowView(_repairView);
+        // The new buttons take the running state, and a pending focus request is taken, only once
+        // the page is shown.
+        _repairView.CompleteRendering();
     }
 
     /// <summary>
@@ -331,7 +153,7 @@ public partial class MainWindow : Window
             smartRefreshButton.Click += async (_, _) =>
             {
                 // Dry run only echoes the title and command line to the console and returns.
-                // RefreshDiskLifeAsync is not called, so the grid keeps its current contents.
+                // The disk-life refresh is not started, so the grid keeps its current contents.
                 if (_dryRunMode)
                 {
                     AppendConsoleLine($"[DRY RUN] {smartLifeHelp.Title}");
@@ -341,7 +163,7 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                await RefreshDiskLifeAsync(true);
+                await _repairModel.StartDiskLifeRefreshAsync();
             };
         }
 
@@ -532,9 +354,6 @@ public partial class MainWindow : Window
 
         root.Children.Add(header);
         root.Children.Add(metaRow);
-        root.Children.Add(CreateInfoSection("What this does", info.What));
-        root.Children.Add(CreateInfoSection("When to use", info.WhenToUse));
-        root.Children.Add(CreateInfoSection("Heads up", info.HeadsUp));
         root.Children.Add(new TextBlock
         {
             Text = T("Command preview"),

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using At.Dorsazo.WinSight.Localization;
 using At.Dorsazo.WinSight.Models;
 using At.Dorsazo.WinSight.Services;
 
@@ -15,9 +16,12 @@ namespace At.Dorsazo.WinSight;
 
 public partial class MainWindow : Window
 {
-        private MachineInfo _info;
+        private MachineInfo? _info;
         private TextBox _console;
-        private readonly StringBuilder _consoleLog = new StringBuilder();
+        /// <summary>
+        /// The repair view model's console, which the Repair page shows and the Save page writes out.
+        /// </summary>
+        private Repair.ConsoleLogBuffer _consoleLog => _repairModel.Console;
         /// <summary>
         /// Both gates allow one holder at a time. This keeps repairs, and system info loads, from
         /// running twice at once.
@@ -43,15 +47,13 @@ public partial class MainWindow : Window
         private bool _showRiskyActions = true;
         private string _lastExportDirectory = "";
         private TextBlock _repairStatusText;
-        private readonly AppSettings _settings;
         private readonly bool _isAdmin;
         private bool _dryRunMode;
         private bool _systemInfoLoading;
         private bool _healthScanRunning;
         private IReadOnlyList<HealthCheckResult>? _lastHealthScanResults;
         private DateTime? _lastHealthScanAt;
-        private string _startupRepairAction;
-        private string _repairFocusTitle;
+        private string? _startupRepairAction;
         private readonly string _uiPrefsPath;
         private string _systemInfoLoadStage = "Starting...";
         private DiagnosticSnapshot? _diagnosticSnapshot;
@@ -69,7 +71,7 @@ public partial class MainWindow : Window
         public MainWindow()
         {
             InitializeComponent();
-            _settings = AppConfigService.Load();
+            CreateViewModels();
             _isAdmin = IsAdministrator();
             // Startup arguments are parsed here. The navigation they request is applied in the
             // Loaded handler, once the window exists.
@@ -121,7 +123,7 @@ public partial class MainWindow : Window
             // Navigation is restored before the system info load is awaited, so the requested page
             // shows while data is still loading.
             RestoreStartupNavigation();
-            await LoadSystemInfoProgressivelyAsync();
+            await _healthModel.LoadAsync();
         }
 
         private void Nav_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -192,130 +194,11 @@ public partial class MainWindow : Window
 
         private void ShowDiagnostics()
         {
-                var paneldiag = new StackPanel { Margin = new Thickness(16) };
-
-                var headerDiag = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-                headerDiag.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                headerDiag.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                headerDiag.Children.Add(H2("Diagnostics"));
-
-                var buttonsDiag = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
-                var refreshDiag = CreateMiniButton(_diagnosticsLoading ? "Scanning..." : "Refresh");
-                refreshDiag.MinWidth = 92;
-                refreshDiag.Height = 34;
-                refreshDiag.IsEnabled = !_diagnosticsLoading;
-                // force: true bypasses the cached snapshot. While a scan is running the button is
-                // disabled, and the guard in RefreshDiagnosticsAsync also rejects the call.
-                refreshDiag.Click += async (_, _) => await RefreshDiagnosticsAsync(force: true);
-                buttonsDiag.Children.Add(refreshDiag);
-
-                var copyDiag = CreateMiniButton("Copy details");
-                copyDiag.MinWidth = 100;
-                copyDiag.Height = 34;
-                // Copy and export need a snapshot, so they stay disabled until the first scan
-                // succeeds.
-                copyDiag.IsEnabled = _diagnosticSnapshot is not null;
-                copyDiag.Click += (_, _) => CopyDiagnosticReport();
-                buttonsDiag.Children.Add(copyDiag);
-
-                var exportDiag = CreateMiniButton("Export report");
-                exportDiag.MinWidth = 104;
-                exportDiag.Height = 34;
-                exportDiag.IsEnabled = _diagnosticSnapshot is not null;
-                exportDiag.Click += (_, _) => ExportDiagnosticReport();
-                buttonsDiag.Children.Add(exportDiag);
-
-                Grid.SetColumn(buttonsDiag, 1);
-                headerDiag.Children.Add(buttonsDiag);
-                paneldiag.Children.Add(headerDiag);
-
-                paneldiag.Children.Add(new TextBlock
-                {
-                    Text = "Local read-only analysis of performance, recent Windows errors and warnings, crashes, driver issues and reliability signals.",
-                    Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"),
-                    TextWrapping = TextWrapping.Wrap,
-                    Margin = new Thickness(0, 0, 0, 10)
-                });
-
-                if (_diagnosticsLoading)
-                {
-                    paneldiag.Children.Add(BuildDiagnosticsLoadingCard());
-                    // While rescanning with an older snapshot, the loading card is shown above the
-                    // previous results instead of replacing them.
-                    if (_diagnosticSnapshot is null)
-                    {
-                        SetPageContent(paneldiag);
-                        return;
-                    }
-                }
-
-                if (_diagnosticSnapshot is null)
-                {
-                    paneldiag.Children.Add(Card(new StackPanel
-                    {
-                        Children =
-                        {
-                            new TextBlock { Text = T("Diagnostics are not available yet."), FontWeight = FontWeights.SemiBold, Foreground = ThemeBrush("PrimaryTextBrush", "#F3F7F4") },
-                            new TextBlock { Text = _diagnosticsError ?? T("Run a refresh to collect a local diagnostic snapshot."), Margin = new Thickness(0, 7, 0, 0), Foreground = ThemeBrush("SecondaryTextBrush", "#D4DDD8"), TextWrapping = TextWrapping.Wrap }
-                        }
-                    }));
-
-                    SetPageContent(paneldiag);
-                    // Fire-and-forget first scan when the page opens with no snapshot. This cannot
-                    // loop. RefreshDiagnosticsAsync sets _diagnosticsLoading before it calls
-                    // ShowDiagnostics again, so that nested render takes the loading branch and
-                    // returns early.
-                    _ = RefreshDiagnosticsAsync(false);
-                    return;
-                }
-
-                var diagnostic = _diagnosticSnapshot;
-
-                paneldiag.Children.Add(BuildDiagnosticsHealthSummary(diagnostic));
-                paneldiag.Children.Add(SectionTitle("Performance Snapshot"));
-                paneldiag.Children.Add(BuildPerformanceCards(diagnostic.Performance));
-                paneldiag.Children.Add(SectionTitle("Reliability - last 7 days"));
-                paneldiag.Children.Add(BuildReliabilityCard(diagnostic));
-
-                // One column at 1060 px or less, two above. Like the other grids, it is fixed
-                // until the next rebuild.
-                var eventGridDiag = new UniformGrid { Columns = ActualWidth <= 1060 ? 1 : 2 };
-                eventGridDiag.Children.Add(BuildEventListCard("Latest Errors", diagnostic.Errors, diagnostic.ErrorCount7Days, "No recent errors detected."));
-                eventGridDiag.Children.Add(BuildEventListCard("Latest Warnings", diagnostic.Warnings, diagnostic.WarningCount7Days, "No recent warnings detected."));
-                paneldiag.Children.Add(SectionTitle("Event Log"));
-                paneldiag.Children.Add(eventGridDiag);
-
-                var secondGridDiag = new UniformGrid { Columns = ActualWidth <= 1060 ? 1 : 2 };
-                secondGridDiag.Children.Add(BuildEventListCard("Latest Crashes", diagnostic.Crashes, diagnostic.CrashCount7Days, "No application crashes, bug checks or unexpected shutdowns detected."));
-                secondGridDiag.Children.Add(BuildDriverIssuesCard(diagnostic.DriverIssues));
-                paneldiag.Children.Add(SectionTitle("Crash & Driver Analysis"));
-                paneldiag.Children.Add(secondGridDiag);
-
-                paneldiag.Children.Add(SectionTitle("Startup, Storage & Network"));
-                var startupBorder = BuildStartupCard(diagnostic.StartupItems);
-                startupBorder.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-                startupBorder.Margin = new Thickness(0, 6, 0, 6);
-                paneldiag.Children.Add(startupBorder);
-
-                var storageBorder = BuildStorageHealthCard(diagnostic.StorageHealth);
-                storageBorder.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-                storageBorder.Margin = new Thickness(0, 6, 0, 6);
-                paneldiag.Children.Add(storageBorder);
-
-                var networkBorder = BuildNetworkHealthCard(diagnostic.Network);
-                networkBorder.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-                networkBorder.Margin = new Thickness(0, 6, 0, 6);
-                paneldiag.Children.Add(networkBorder);
-
-                paneldiag.Children.Add(SectionTitle("Important Windows Services"));
-                var servicesBorder = BuildServicesCard(diagnostic.Services);
-                servicesBorder.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-                servicesBorder.Margin = new Thickness(0, 6, 0, 6);
-                paneldiag.Children.Add(servicesBorder);
-
-                paneldiag.Children.Add(BuildDiagnosticsRepairFooter(diagnostic));
-
-                SetPageContent(paneldiag);
+                _diagnosticsView.Render();
+                ShowView(_diagnosticsView);
+                // The first visit starts a scan. After a failed or cancelled scan only Refresh starts
+                // another, and the model ignores this call while a scan runs.
+                _ = _diagnosticsModel.RefreshIfNeverScannedAsync();
         }
 
         private async Task RefreshDiagnosticsAsync(bool force)
@@ -358,7 +241,7 @@ public partial class MainWindow : Window
                 var progress = new Progress<DiagnosticProgress>(state =>
                 {
                     _diagnosticsProgressPercent = state.Percent;
-                    _diagnosticsProgressStage = state.Stage;
+                    _diagnosticsProgressStage = DisplayText.Stage(state.Stage);
                     if (Nav?.SelectedIndex == 3)
                         ShowDiagnostics();
                 });
@@ -496,12 +379,12 @@ public partial class MainWindow : Window
                 Columns = ActualWidth <= 1050 ? 2 : 4,
                 Margin = new Thickness(0, 12, 0, 0)
             };
-            tiles.Children.Add(DiagnosticStatusTile("Performance", hasPerformanceAttention ? "High load detected" : "Looks normal", hasPerformanceAttention ? HealthSeverity.Warning : HealthSeverity.Good));
-            tiles.Children.Add(DiagnosticStatusTile("Recent crashes", snapshot.CrashCount7Days == 0 ? "None detected" : $"{snapshot.CrashCount7Days} detected", snapshot.CrashCount7Days == 0 ? HealthSeverity.Good : HealthSeverity.Warning));
-            tiles.Children.Add(DiagnosticStatusTile("Drivers", snapshot.DriverIssues.Count == 0 ? "No issues" : $"{snapshot.DriverIssues.Count} issue(s)", snapshot.DriverIssues.Count == 0 ? HealthSeverity.Good : HealthSeverity.Warning));
+            tiles.Children.Add(DiagnosticStatusTile("Performance", hasPerformanceAttention ? "High load detected" : "Looks normal", hasPerformanceAttention ? HealthSeverity.Attention : HealthSeverity.Good));
+            tiles.Children.Add(DiagnosticStatusTile("Recent crashes", snapshot.CrashCount7Days == 0 ? "None detected" : $"{snapshot.CrashCount7Days} detected", snapshot.CrashCount7Days == 0 ? HealthSeverity.Good : HealthSeverity.Attention));
+            tiles.Children.Add(DiagnosticStatusTile("Drivers", snapshot.DriverIssues.Count == 0 ? "No issues" : $"{snapshot.DriverIssues.Count} issue(s)", snapshot.DriverIssues.Count == 0 ? HealthSeverity.Good : HealthSeverity.Attention));
             // Uses the same 15-error threshold as the overall status, so this tile and the badge
             // agree on the event log.
-            tiles.Children.Add(DiagnosticStatusTile("Event log", $"{snapshot.ErrorCount7Days} errors • {snapshot.WarningCount7Days} warnings", snapshot.ErrorCount7Days >= 15 ? HealthSeverity.Warning : HealthSeverity.Good));
+            tiles.Children.Add(DiagnosticStatusTile("Event log", $"{snapshot.ErrorCount7Days} errors • {snapshot.WarningCount7Days} warnings", snapshot.ErrorCount7Days >= 15 ? HealthSeverity.Attention : HealthSeverity.Good));
             content.Children.Add(tiles);
 
             return Card(content);
