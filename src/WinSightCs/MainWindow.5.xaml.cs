@@ -433,19 +433,12 @@ namespace At.Dorsazo.WinSight
 
                 try
                 {
-                    System.Windows.Clipboard.SetText(value);
+                    // A sensitive value is kept out of clipboard history and monitors, and cleared
+                    // after 60 seconds if the clipboard still holds exactly this text.
                     if (sensitive)
-                    {
-                        // Only a sensitive copy waits, and the await hands the UI thread back in
-                        // the meantime, so the window stays responsive for the full 60 seconds.
-                        await Task.Delay(TimeSpan.FromSeconds(60));
-                        // The clipboard is cleared only if it still holds exactly this text,
-                        // compared ordinally, so anything the user copied since then is kept.
-                        if (System.Windows.Clipboard.ContainsText() && string.Equals(System.Windows.Clipboard.GetText(), value, StringComparison.Ordinal))
-                        {
-                            System.Windows.Clipboard.Clear();
-                        }
-                    }
+                        await Views.SensitiveClipboard.CopyAsync(value);
+                    else
+                        System.Windows.Clipboard.SetText(value);
                 }
                 catch (Exception ex)
                 {

@@ -49,10 +49,9 @@ public partial class MainWindow : Window
                 Language = _language,
                 LastExportDirectory = _lastExportDirectory
             };
-            string json = JsonSerializer.Serialize(prefs, new JsonSerializerOptions { WriteIndented = true });
             // The whole file is overwritten each time. Every field of UiPreferences is written
             // from the current state, not merged with earlier contents.
-            File.WriteAllText(path, json, Encoding.UTF8);
+            UiPreferencesStore.Save(path, prefs);
         }
         catch (Exception ex)
         {
