@@ -39,7 +39,7 @@ public class ViewModelTests
         new(isAdmin, AdvancedMode: true, dryRun, confirmRisky, ShowAdminActions: true, ShowRiskyActions: true);
 
     [Fact]
-    public async Task DiagnosticsScan_ReportsProgressAndEndsWithASnapshot()
+    public async Task DiagnosticsScan_OnAMachineWithoutWindows_EndsWithUnavailableProbes()
     {
         var model = new DiagnosticsViewModel(new AdvancedDiagnosticsService().CaptureAsync);
 
