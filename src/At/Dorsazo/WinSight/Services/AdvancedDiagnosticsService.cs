@@ -888,12 +888,12 @@ public sealed class AdvancedDiagnosticsService
     /// Null, or text that does not parse, gives null. ReadInt likewise gives null for values
     /// outside the int range.
     /// </summary>
-    private static double? ReadDouble(object? value) =>
+    internal static double? ReadDouble(object? value) =>
         value is not null
         && double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double number)
             ? number : null;
 
-    private static int? ReadInt(object? value) =>
+    internal static int? ReadInt(object? value) =>
         value is not null
         && int.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int number)
             ? number : null;

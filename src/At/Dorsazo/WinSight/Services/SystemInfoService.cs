@@ -71,7 +71,7 @@ public sealed class SystemInfoService
         var products = Query(
             "SELECT Description, LicenseStatus, PartialProductKey, ProductKeyChannel FROM SoftwareLicensingProduct " +
             $"WHERE ApplicationID='{WindowsApplicationId}' AND PartialProductKey IS NOT NULL",
-            item => (Description: Clean(item["Description"]), Status: ReadInt(item["LicenseStatus"]),
+            item => (Description: Clean(item["Description"]), Status: AdvancedDiagnosticsService.ReadInt(item["LicenseStatus"]),
                 Suffix: Clean(item["PartialProductKey"]), Channel: Clean(item["ProductKeyChannel"])),
             timeout: SlowQueryTimeout);
         // An activated product wins over another one that only holds a key. With none, the
@@ -97,16 +97,16 @@ public sealed class SystemInfoService
         Secondary("Processor", () =>
         {
             var cpu = Query("SELECT Name, MaxClockSpeed FROM Win32_Processor",
-                item => (Name: Clean(item["Name"]), Mhz: ReadInt(item["MaxClockSpeed"]))).FirstOrDefault();
+                item => (Name: Clean(item["Name"]), Mhz: AdvancedDiagnosticsService.ReadInt(item["MaxClockSpeed"]))).FirstOrDefault();
             info.CpuName = cpu.Name ?? "Unknown";
             info.CpuMaxMhz = cpu.Mhz;
         });
         Secondary("Memory", () =>
         {
             var usable = Query("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem",
-                item => ReadDouble(item["TotalPhysicalMemory"])).FirstOrDefault();
+                item => AdvancedDiagnosticsService.ReadDouble(item["TotalPhysicalMemory"])).FirstOrDefault();
             var installed = Query("SELECT Capacity FROM Win32_PhysicalMemory",
-                item => ReadDouble(item["Capacity"]) ?? 0).Sum();
+                item => AdvancedDiagnosticsService.ReadDouble(item["Capacity"]) ?? 0).Sum();
             info.TotalRamGiB = usable / BytesPerGiB;
             // The installed modules give the figure on the box (16, not the 15.8 Windows can use).
             info.TotalRamRoundedGiB = installed > 0
@@ -127,7 +127,7 @@ public sealed class SystemInfoService
                 item => new GpuInfo
                 {
                     Name = Clean(item["Name"]) ?? "Unknown",
-                    VramMB = ReadDouble(item["AdapterRAM"]) is > 0 and var bytes
+                    VramMB = AdvancedDiagnosticsService.ReadDouble(item["AdapterRAM"]) is > 0 and var bytes
                         ? (bytes / 1024 / 1024).ToString("0", CultureInfo.InvariantCulture)
                         : "Unknown",
                     Driver = Clean(item["DriverVersion"]) ?? "Unknown",
@@ -141,7 +141,7 @@ public sealed class SystemInfoService
         Secondary("Battery", () =>
         {
             var battery = Query("SELECT EstimatedChargeRemaining, BatteryStatus FROM Win32_Battery",
-                item => (Percent: ReadInt(item["EstimatedChargeRemaining"]), Status: ReadInt(item["BatteryStatus"])))
+                item => (Percent: AdvancedDiagnosticsService.ReadInt(item["EstimatedChargeRemaining"]), Status: AdvancedDiagnosticsService.ReadInt(item["BatteryStatus"])))
                 .FirstOrDefault();
             // No battery keeps the pair BatteryFormatter shows as "No battery detected".
             info.BatteryPercentage = battery.Percent?.ToString(CultureInfo.InvariantCulture) ?? "Unknown";
@@ -152,7 +152,7 @@ public sealed class SystemInfoService
             var adapters = Query(
                 "SELECT InterfaceIndex, IPAddress, DefaultIPGateway, MACAddress " +
                 "FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=True",
-                item => new Adapter(ReadInt(item["InterfaceIndex"]), Strings(item["IPAddress"]),
+                item => new Adapter(AdvancedDiagnosticsService.ReadInt(item["InterfaceIndex"]), Strings(item["IPAddress"]),
                     Strings(item["DefaultIPGateway"]), Clean(item["MACAddress"])));
             var selected = NetworkAdapterSelector.Choose(adapters,
                     adapter => adapter.Index,
@@ -220,12 +220,12 @@ public sealed class SystemInfoService
             var index = Query(
                 $"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{SystemQueryHelper.EscapeWql(drive)}'}} " +
                 "WHERE AssocClass=Win32_LogicalDiskToPartition",
-                item => ReadInt(item["DiskIndex"])).FirstOrDefault(value => value is not null);
+                item => AdvancedDiagnosticsService.ReadInt(item["DiskIndex"])).FirstOrDefault(value => value is not null);
             if (index is null)
                 return;
             model = Query($"SELECT FriendlyName, MediaType FROM MSFT_PhysicalDisk WHERE DeviceId='{index}'",
                 item => Clean(item["FriendlyName"]) is { } name
-                    ? $"{name} ({AdvancedDiagnosticsService.MediaTypeText(ReadInt(item["MediaType"]))})"
+                    ? $"{name} ({AdvancedDiagnosticsService.MediaTypeText(AdvancedDiagnosticsService.ReadInt(item["MediaType"]))})"
                     : null,
                 StorageScope).FirstOrDefault();
         });
@@ -321,8 +321,8 @@ public sealed class SystemInfoService
             item => new DiskInfo
             {
                 Id = Clean(item["DeviceID"]) ?? "Unknown",
-                TotalGB = Math.Round((ReadDouble(item["Size"]) ?? 0) / BytesPerGiB, 2),
-                FreeGB = Math.Round((ReadDouble(item["FreeSpace"]) ?? 0) / BytesPerGiB, 2),
+                TotalGB = Math.Round((AdvancedDiagnosticsService.ReadDouble(item["Size"]) ?? 0) / BytesPerGiB, 2),
+                FreeGB = Math.Round((AdvancedDiagnosticsService.ReadDouble(item["FreeSpace"]) ?? 0) / BytesPerGiB, 2),
             });
 
     /// <summary>
@@ -358,12 +358,6 @@ public sealed class SystemInfoService
 
     private static string[] Strings(object? value) =>
         (value as string[] ?? []).Where(text => !string.IsNullOrWhiteSpace(text)).ToArray();
-
-    private static int? ReadInt(object? value) =>
-        int.TryParse(value?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : null;
-
-    private static double? ReadDouble(object? value) =>
-        double.TryParse(value?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : null;
 
     private sealed record Adapter(int? Index, string[] Ips, string[] Gateways, string? Mac);
 }
