@@ -323,6 +323,7 @@ public partial class MainWindow
             return;
         }
 
+        var guard = ((App)System.Windows.Application.Current).InstanceGuard;
         try
         {
             // Environment.ProcessPath is tried first, and the main module path is the fallback. If
@@ -342,19 +343,20 @@ public partial class MainWindow
 
             if (resumeRepairAction)
             {
-                psi.ArgumentList.Add("--resume-page");
-                psi.ArgumentList.Add("repair");
-                psi.ArgumentList.Add("--resume-action");
-                psi.ArgumentList.Add(actionTitle);
+                foreach (var argument in Services.StartupArguments.ForRepairResume(actionTitle))
+                    psi.ArgumentList.Add(argument);
             }
 
+            // Shutdown only queues the exit, so the single-instance guard is let go first and the
+            // elevated copy can take it. If the elevation prompt is declined, Start throws, the
+            // catch takes the guard back and the current instance stays open.
+            guard.Release();
             Process.Start(psi);
-            // Shutdown happens only after Process.Start returns. If the elevation prompt is
-            // declined, Start throws and the current instance stays open.
             System.Windows.Application.Current.Shutdown();
         }
         catch (Exception ex)
         {
+            guard.TryAcquire();
             System.Windows.MessageBox.Show(
                 T("Could not restart as Administrator.") + "\n" + ex.Message,
                 T("Relaunch failed"),

@@ -46,6 +46,14 @@ public class ServicesRulesTests
             Assert.Equal(action.Title, StartupArguments.ParseRepairResume(StartupArguments.ForRepairResume(action.Title)));
     }
 
+    [Fact]
+    public void Settings_page_logo_is_among_the_program_wpf_resources()
+    {
+        using var stream = typeof(StartupArguments).Assembly.GetManifestResourceStream("WinSight.g.resources");
+        using var reader = new System.Resources.ResourceReader(stream!);
+        Assert.Contains("resources/appicon.ico", reader.Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key));
+    }
+
     [Theory]
     [InlineData(null, "")]
     [InlineData("", "--resume-page|repair")]
