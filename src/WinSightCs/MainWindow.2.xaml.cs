@@ -579,17 +579,16 @@ public partial class MainWindow : Window
             // cleared, forcing a new evaluation instead of showing outdated results.
             _lastHealthScanResults = null;
             _lastHealthScanAt = null;
+            _systemInfoLoadStage = "System information is up to date.";
         }
         catch (Exception ex)
         {
             DiagnosticsLog.Warning($"Health check refresh '{key}' failed: {ex.Message}");
+            _systemInfoLoadStage = "Some system information could not be loaded.";
         }
         finally
         {
             _systemInfoLoading = false;
-            // The stage text is set to the success message even when the refresh failed; the
-            // failure is only written to the log.
-            _systemInfoLoadStage = "System information is up to date.";
             _systemInfoGate.Release();
             if (Nav?.SelectedIndex == 0) ShowHome();
         }

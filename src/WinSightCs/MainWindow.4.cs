@@ -375,7 +375,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> DarkThemeColors = new Dictionary<string, string>
     {
-        ["AppBackgroundBrush"] = "#2E8B57",
+        ["AppBackgroundBrush"] = "#1E2224",
         ["TopBarBackgroundBrush"] = "#252A2D",
         ["TopBarBorderBrush"] = "#4E585D",
         ["PrimaryTextBrush"] = "#F3F7F4",
@@ -520,14 +520,15 @@ public partial class MainWindow : Window
             combo.PreviewKeyDown += (_, e) =>
             {
                 // Down, Space and Enter open a closed list. Other keys, and every key while the
-                // list is open, fall through to the ComboBox's usual navigation. Handled is left
-                // false, so the key also reaches the ComboBox's default key handling after the
-                // list is opened.
+                // list is open, fall through to the ComboBox's usual navigation. An opening key is
+                // marked handled, so the ComboBox's default key handling does not close the list
+                // again.
                 if (!combo.IsDropDownOpen && (e.Key == System.Windows.Input.Key.Down || e.Key == System.Windows.Input.Key.Space || e.Key == System.Windows.Input.Key.Enter))
                 {
                     // Keyboard input arrives outside a mouse gesture, so the list is opened
                     // directly without deferral.
                     combo.IsDropDownOpen = true;
+                    e.Handled = true;
                 }
             };
 

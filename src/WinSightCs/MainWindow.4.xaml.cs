@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -79,10 +80,10 @@ public partial class MainWindow : Window
     private static string FormatPercent(string input)
     {
         if (string.IsNullOrWhiteSpace(input)) return "N/A";
-        // This parses with the current culture, so "12.5" may not parse on a comma-decimal system.
+        // JSON numbers use a dot for decimals on every system, so the text is parsed invariantly.
         // Text that fails to parse is shown unchanged without a percent sign. For example, 12.345
         // becomes "12.3%" and 7 becomes "7%".
-        return double.TryParse(input, out var d) ? $"{d:0.#}%" : input;
+        return double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? $"{d:0.#}%" : input;
     }
 
 

@@ -52,8 +52,8 @@ namespace At.Dorsazo.WinSight
             };
 
             // The style repeats the brushes set on the button, and the template binds to them
-            // through TemplatedParent. The triggers then change Background without losing the
-            // default look.
+            // through TemplatedParent. The triggers then change the named border's Background, so
+            // the Background set on the button does not outrank them.
             var style = new Style(typeof(System.Windows.Controls.Button));
             style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, background));
             style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderBrushProperty, borderBrush));
@@ -87,9 +87,9 @@ namespace At.Dorsazo.WinSight
             // Trigger order matters: a later trigger wins, so when the button is both hovered and
             // pressed, the pressed brush shows.
             var hoverTrigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-            hoverTrigger.Setters.Add(new Setter(Control.BackgroundProperty, hoverBrush));
+            hoverTrigger.Setters.Add(new Setter(Border.BackgroundProperty, hoverBrush, "bd"));
             var pressedTrigger = new Trigger { Property = System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Value = true };
-            pressedTrigger.Setters.Add(new Setter(Control.BackgroundProperty, pressedBrush));
+            pressedTrigger.Setters.Add(new Setter(Border.BackgroundProperty, pressedBrush, "bd"));
             var disabledTrigger = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
             disabledTrigger.Setters.Add(new Setter(UIElement.OpacityProperty, 0.45d));
             template.Triggers.Add(hoverTrigger);

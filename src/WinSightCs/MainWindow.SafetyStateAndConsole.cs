@@ -204,7 +204,9 @@ public partial class MainWindow
         {
             // Cancel only signals the token. Cleanup happens in the finally of the task that owns
             // it.
-            _activeRepairCts.Cancel();
+            // The modal dialog pumps messages, so the task may have finished and cleared the
+            // token source before the user confirmed.
+            _activeRepairCts?.Cancel();
         }
     }
 
@@ -592,8 +594,9 @@ public partial class MainWindow
             }
 
             tileBorder.Child = tileStack;
-            // The search text uses the untranslated title, the help texts and the risk level.
-            _repairActionTiles.Add((tileBorder, $"{action.Title} {help.What} {help.WhenToUse} {help.HeadsUp} {action.RiskLevel}"));
+            // The search text uses the title untranslated and as shown, the help texts and the
+            // risk level.
+            _repairActionTiles.Add((tileBorder, $"{action.Title} {T(title)} {help.What} {help.WhenToUse} {help.HeadsUp} {action.RiskLevel}"));
             parent.Children.Add(tileBorder);
         }
     }

@@ -77,6 +77,7 @@ public class DiagnosticRulesTests
     [InlineData(ProbeState.Available, 15, 0, 0, HealthSeverity.Attention, HealthSeverity.Good)]
     [InlineData(ProbeState.Partial, 15, 0, 0, HealthSeverity.Attention, HealthSeverity.Unknown)]
     [InlineData(ProbeState.Partial, 3, 0, 0, HealthSeverity.Unknown, HealthSeverity.Unknown)]
+    [InlineData(ProbeState.Partial, 0, 4, 0, HealthSeverity.Unknown, HealthSeverity.Unknown)]
     [InlineData(ProbeState.Unavailable, 0, 0, 2, HealthSeverity.Unknown, HealthSeverity.Attention)]
     public void Event_log_and_crash_verdicts_follow_the_probe_state(
         ProbeState probe, int errors, int warnings, int crashes, HealthSeverity expectedEventLog, HealthSeverity expectedCrashes)
@@ -90,6 +91,7 @@ public class DiagnosticRulesTests
         });
 
         Assert.Equal(expectedEventLog, summary.EventLog.Severity);
+        Assert.Equal(expectedEventLog == HealthSeverity.Attention, summary.EventLog.Code == DiagnosticSignalCode.ErrorsFound);
         Assert.Equal(expectedCrashes, summary.Crashes.Severity);
     }
 

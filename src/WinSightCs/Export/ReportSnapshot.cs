@@ -54,7 +54,7 @@ public sealed record ReportSnapshot(
         new("Disk Space (C:)", System.DiskSpaceC),
         new("Graphics", System.PrimaryGPU),
         new("Motherboard", System.Motherboard),
-        new("Battery", $"{System.Battery.Percent}% - {System.Battery.State}"),
+        new("Battery", BatteryFormatter.Format(System.Battery.Percent, System.Battery.State)),
         new("IP Address", System.IP),
         new("MAC Address", System.MAC),
         new("Last Windows Update", System.LastWindowsUpdate)

@@ -560,7 +560,7 @@ public sealed class AdvancedDiagnosticsService
     {
         2 => "OK",
         3 => "Degraded",
-        5 or 15 => "Predictive failure",
+        5 => "Predictive failure",
         6 => "Error",
         11 => "In service",
         13 => "Lost communication",

@@ -261,7 +261,7 @@ public static class DiagnosticReportBuilder
         sb.AppendLine("STORAGE HEALTH");
         AppendTextNotice(sb, probes.Storage, "Disk health data");
         foreach (var item in snapshot.StorageHealth)
-            sb.AppendLine($"- {item.Name} | {item.MediaType} | {item.Health} | {item.OperationalStatus} | {item.SizeGiB:0} GiB");
+            sb.AppendLine($"- {item.Name} | {item.MediaType} | {item.Health} | {item.OperationalStatus} | {(item.SizeGiB is { } size ? $"{size:0} GiB" : "Unknown")}");
         sb.AppendLine();
         sb.AppendLine("NETWORK");
         AppendTextNotice(sb, probes.Network, "Network data");

@@ -89,7 +89,7 @@ public static class RepairActionCatalog
                 new("ReTrimDrive", "ReTrim system drive", "defrag", "%SystemDrive% /L",
                     NeedsAdmin: true, RiskLevel: RepairRiskLevel.Advanced, Runtime: RepairRuntime.SeveralMinutes, TimeoutSeconds: 600),
                 new("ChkdskScan", "CHKDSK online scan", "chkdsk", "%SystemDrive% /scan",
-                    NeedsAdmin: true, Runtime: RepairRuntime.ThirtyMinutesOrLonger, TimeoutSeconds: 1800),
+                    NeedsAdmin: true, Runtime: RepairRuntime.ThirtyMinutesOrLonger),
                 new("WindowsUpdateService", "Windows Update service", "sc", "query wuauserv",
                     TimeoutSeconds: 30)
             ]));

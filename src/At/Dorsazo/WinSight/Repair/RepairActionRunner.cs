@@ -92,28 +92,50 @@ public static class RepairActionRunner
         if (timeout.HasValue)
             timeoutSource.CancelAfter(timeout.Value);
 
+        // The processes the launcher started are waited for under the same token once it has
+        // exited; owned is the one being waited for, and the one a cancel or timeout stops.
+        var owned = process;
         try
         {
             await process.WaitForExitAsync(timeoutSource.Token);
+            foreach (var child in await Task.Run(() => StartedBy(process.Id)))
+            {
+                owned = child;
+                await child.WaitForExitAsync(timeoutSource.Token);
+            }
         }
         catch (OperationCanceledException)
         {
             // If the caller's token is set, the run is reported as cancelled; otherwise the
             // timeout fired and it is reported as timed out.
             var wasUserCancel = cancellationToken.IsCancellationRequested;
-            if (await TryStopAsync(() => process.Kill(entireProcessTree: true),
-                    token => process.WaitForExitAsync(token), StopConfirmationLimit, action.Command))
+            if (await TryStopAsync(() => owned.Kill(entireProcessTree: true),
+                    token => owned.WaitForExitAsync(token), StopConfirmationLimit, action.Command))
             {
                 return new ProcessRunResult(-1, !wasUserCancel, wasUserCancel, startedAt.Elapsed);
             }
 
             // The kill was not confirmed, so the run waits for exit with no limit and then reports
-            // the real exit code with neither flag set.
+            // the launcher's exit code with neither flag set.
             onStopFailed();
-            await process.WaitForExitAsync();
+            await owned.WaitForExitAsync();
         }
 
         return new ProcessRunResult(process.ExitCode, false, false, startedAt.Elapsed);
+    }
+
+    // Processes whose parent is parentId. One that exits before it is opened is skipped.
+    private static List<Process> StartedBy(int parentId)
+    {
+        using var searcher = SystemQueryHelper.CreateSearcher(
+            "SELECT ProcessId FROM Win32_Process WHERE ParentProcessId = " + parentId);
+        var children = new List<Process>();
+        foreach (var item in SystemQueryHelper.EnumerateResults(searcher))
+        {
+            try { children.Add(Process.GetProcessById(Convert.ToInt32(item["ProcessId"]))); }
+            catch (ArgumentException) { }
+        }
+        return children;
     }
 
     // Bounded kill + exit confirmation. Kill(entireProcessTree) also reaps

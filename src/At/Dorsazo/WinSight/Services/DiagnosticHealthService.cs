@@ -270,7 +270,7 @@ public static class DiagnosticHealthService
             : complete ? HealthSeverity.Good
             : HealthSeverity.Unknown;
         return new DiagnosticSignal(severity,
-            complete ? DiagnosticSignalCode.CleanErrorLog : DiagnosticSignalCode.ErrorsFound,
+            severity == HealthSeverity.Attention ? DiagnosticSignalCode.ErrorsFound : DiagnosticSignalCode.CleanErrorLog,
             snapshot.ErrorCount7Days, snapshot.WarningCount7Days);
     }
 }
