@@ -123,8 +123,8 @@ public static partial class DiagnosticRedactor
 
         // Trailing separators are trimmed so "C:\Users\bob\" still matches
         // "C:\Users\bob\Documents" and the separator after the placeholder survives.
-        string productRoot = userProfilePath?.TrimEnd('\\', '/');
-        if (!string.IsNullOrWhiteSpace(productRoot))
+        string profileRoot = userProfilePath?.TrimEnd('\\', '/');
+        if (!string.IsNullOrWhiteSpace(profileRoot))
         {
             // Runs before OtherProfilePattern so the user's own profile becomes one placeholder
             // and not a Users root plus "<user>". The lookahead stops a partial match: with
@@ -132,7 +132,7 @@ public static partial class DiagnosticRedactor
             // touched.
             text = Regex.Replace(
                 text,
-                Regex.Escape(productRoot) + @"(?![\p{L}\p{N}]|(?: [\p{L}\p{N}.'-]+)+[\\/])",
+                Regex.Escape(profileRoot) + @"(?![\p{L}\p{N}]|(?: [\p{L}\p{N}.'-]+)+[\\/])",
                 UserProfilePlaceholder,
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
