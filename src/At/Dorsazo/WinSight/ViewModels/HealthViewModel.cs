@@ -66,15 +66,15 @@ public sealed class HealthViewModel
                 pending.Remove(stage);
                 // Already finished, and RunStageAsync never throws, so this await yields null for
                 // a failed stage.
-                var progress = await completed;
+                var loaded = await completed;
                 // A failed stage is recorded as missing while the other stages still merge.
-                _completeness.Record(stage.Progress, progress is not null);
-                if (progress is not null && Info is not null)
+                _completeness.Record(stage.Progress, loaded is not null);
+                if (loaded is not null && Info is not null)
                 {
                     // Merging into a clone and then swapping means readers of Info never see a
                     // half-merged object.
                     var next = Info.Clone();
-                    stage.Merge(next, progress);
+                    stage.Merge(next, loaded);
                     Info = next;
                 }
                 if (pending.Count > 0)
@@ -112,9 +112,9 @@ public sealed class HealthViewModel
             {
                 // Each stage works on its own clone, so later stages never
                 // observe earlier ones partially applied.
-                var progress = basics.Clone();
-                stage.Load(progress);
-                return progress;
+                var loaded = basics.Clone();
+                stage.Load(loaded);
+                return loaded;
             });
         }
         catch (Exception exception)
@@ -164,9 +164,9 @@ public sealed class HealthViewModel
             {
                 // With no data yet, basics are collected first; the reload always works on a
                 // clone.
-                var progress = (current ?? source.CollectBasics()).Clone();
-                source.Reload(progress, check);
-                return progress;
+                var reloaded = (current ?? source.CollectBasics()).Clone();
+                source.Reload(reloaded, check);
+                return reloaded;
             });
             // A single refreshed check means the data no longer comes from one full scan.
             LastScanAt = null;
