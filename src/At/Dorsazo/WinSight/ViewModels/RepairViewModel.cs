@@ -33,7 +33,7 @@ public sealed class RepairViewModel
         _runPowerShell = runPowerShell;
     }
 
-    public ConsoleLogBuffer Console { get; } = new(400000);
+    public ConsoleLogBuffer Console { get; } = new(ConsoleLogBuffer.DefaultMaxChars);
 
     public event Action? ConsolePending;
     public event Action? ConsoleCleared;
