@@ -124,19 +124,19 @@ public partial class HealthOverviewView : UserControl
     private UIElement BuildHealthCheckCard(HealthCheckResult check)
     {
         StackPanel actions = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
-        Button openBtn = Ui.CreateMiniButton(Loc.T("Common_Refresh"));
-        openBtn.Margin = new Thickness(0);
-        openBtn.MinWidth = 78;
-        openBtn.Height = 34;
-        openBtn.Padding = new Thickness(12, 6, 12, 6);
-        openBtn.FontSize = 12.5;
-        openBtn.FontWeight = FontWeights.SemiBold;
+        Button refreshBtn = Ui.CreateMiniButton(Loc.T("Common_Refresh"));
+        refreshBtn.Margin = new Thickness(0);
+        refreshBtn.MinWidth = 78;
+        refreshBtn.Height = 34;
+        refreshBtn.Padding = new Thickness(12, 6, 12, 6);
+        refreshBtn.FontSize = 12.5;
+        refreshBtn.FontWeight = FontWeights.SemiBold;
         // This follows the same rule as the scan button, so a refresh cannot start during a load
         // or scan.
-        openBtn.IsEnabled = !_model.IsLoading && !_model.IsScanning;
+        refreshBtn.IsEnabled = !_model.IsLoading && !_model.IsScanning;
         // The lambda captures this card's check, so each button refreshes only its own Id.
-        openBtn.Click += async (_, _) => await _model.RefreshCheckAsync(check.Id);
-        actions.Children.Add(openBtn);
+        refreshBtn.Click += async (_, _) => await _model.RefreshCheckAsync(check.Id);
+        actions.Children.Add(refreshBtn);
 
         // Details are offered only when there is a page to open and the check is not Good.
         if (check.TargetPage != AppPage.Home && check.Severity != HealthSeverity.Good)
