@@ -43,14 +43,12 @@ internal static class Ui
 
     public static Border Card(UIElement child)
     {
-        var border = new Border { Style = ElementStyle("CardStyle"), Child = child };
-        return border;
+        return new Border { Style = ElementStyle("CardStyle"), Child = child };
     }
 
     public static Button CreateMiniButton(string content)
     {
-        var button = new Button { Content = content, Style = ElementStyle("MiniButtonStyle") };
-        return button;
+        return new Button { Content = content, Style = ElementStyle("MiniButtonStyle") };
     }
 
     public static void ApplyPrimaryButtonStyle(Button button)
@@ -60,7 +58,7 @@ internal static class Ui
 
     public static Border BuildBadge(string text, Brush background, Brush foreground)
     {
-        var border = new Border
+        return new Border
         {
             Background = background,
             CornerRadius = new CornerRadius(8),
@@ -76,12 +74,11 @@ internal static class Ui
                 FontWeight = FontWeights.SemiBold
             }
         };
-        return border;
     }
 
     public static Border CreateTinyMetaPill(string text)
     {
-        var border = new Border
+        return new Border
         {
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(8, 5, 8, 5),
@@ -100,7 +97,6 @@ internal static class Ui
                 Foreground = ThemeBrush("SecondaryTextBrush")
             }
         };
-        return border;
     }
 
     public static FrameworkElement CreateVectorIcon(string resourceKey, double size, Brush? fill = null)
