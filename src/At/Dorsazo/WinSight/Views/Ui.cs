@@ -144,7 +144,7 @@ internal static class Ui
         {
             // Before the grid is in a window, GetWindow returns null, so the main window's width
             // is used.
-            var window = System.Windows.Window.GetWindow(grid) ?? System.Windows.Application.Current.MainWindow;
+            var window = Window.GetWindow(grid) ?? Application.Current.MainWindow;
             // With no window at all, the wide column count applies.
             grid.Columns = window is not null && window.ActualWidth <= breakpoint ? narrow : wide;
         }
