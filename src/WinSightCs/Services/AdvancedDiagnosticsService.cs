@@ -108,8 +108,8 @@ public sealed class AdvancedDiagnosticsService
     {
         double? cpu = null;
         double? memoryUsedPercent = null;
-        double? memoryUsedBytes = null;
-        double? memoryTotalBytes = null;
+        double? memoryUsedGiB = null;
+        double? memoryTotalGiB = null;
         double? diskActive = null;
         double? diskMBps = null;
         var processCount = 0;
@@ -145,10 +145,10 @@ public sealed class AdvancedDiagnosticsService
                 {
                     // KB divided twice by 1024 gives GB. For example, 16,777,216 KB total with
                     // 4,194,304 KB free gives 16 total, 12 used and 75%.
-                    memoryTotalBytes = totalKb.Value / 1024 / 1024;
+                    memoryTotalGiB = totalKb.Value / 1024 / 1024;
                     // Free is clamped so it cannot push used below zero. The percent is clamped to
                     // 0–100 for the same reason.
-                    memoryUsedBytes = Math.Max(0, totalKb.Value - freeKb.Value) / 1024 / 1024;
+                    memoryUsedGiB = Math.Max(0, totalKb.Value - freeKb.Value) / 1024 / 1024;
                     memoryUsedPercent = Math.Clamp((totalKb.Value - freeKb.Value) / totalKb.Value * 100, 0, 100);
                 }
                 break;
@@ -217,8 +217,8 @@ public sealed class AdvancedDiagnosticsService
         return new PerformanceSnapshot(
             cpu is null ? null : Math.Clamp(cpu.Value, 0, 100),
             memoryUsedPercent,
-            memoryUsedBytes,
-            memoryTotalBytes,
+            memoryUsedGiB,
+            memoryTotalGiB,
             diskActive is null ? null : Math.Clamp(diskActive.Value, 0, 100),
             diskMBps,
             processCount,
