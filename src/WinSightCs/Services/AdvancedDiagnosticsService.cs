@@ -574,7 +574,7 @@ public sealed class AdvancedDiagnosticsService
         // The key is (Time, EventId, Source), which is the same identity used when splitting
         // errors from crashes, so each day's error count matches the top-level Errors list.
         // Distinct events sharing all three values collapse into one key.
-        var crashTimes = crashes.Select(item => (item.Time, item.EventId, item.Source)).ToHashSet();
+        var crashKeys = crashes.Select(item => (item.Time, item.EventId, item.Source)).ToHashSet();
         var days = new List<ReliabilityDay>();
         // Offsets 6..0 give today plus the six previous calendar days. The event query starts
         // exactly seven days before now, so the part of that first partial day is read but never
@@ -584,11 +584,11 @@ public sealed class AdvancedDiagnosticsService
         {
             var day = DateTime.Today.AddDays(-offset);
             var dayEvents = events.Where(item => item.Time.Date == day).ToList();
-            var daysCrashes = crashes.Count(item => item.Time.Date == day);
+            var dayCrashes = crashes.Count(item => item.Time.Date == day);
             var errors = dayEvents.Count(item => item.Level.Equals("Error", StringComparison.OrdinalIgnoreCase)
-                && !crashTimes.Contains((item.Time, item.EventId, item.Source)));
+                && !crashKeys.Contains((item.Time, item.EventId, item.Source)));
             var warnings = dayEvents.Count(item => item.Level.Equals("Warning", StringComparison.OrdinalIgnoreCase));
-            days.Add(new ReliabilityDay(day, daysCrashes, errors, warnings));
+            days.Add(new ReliabilityDay(day, dayCrashes, errors, warnings));
         }
         return days;
     }
