@@ -21,7 +21,7 @@ public static class RepairActionRunner
                 appendLine,
                 action.Command,
                 action.Arguments,
-                action.TimeoutSeconds.HasValue ? TimeSpan.FromSeconds((long)action.TimeoutSeconds.Value) : null,
+                action.TimeoutSeconds.HasValue ? TimeSpan.FromSeconds(action.TimeoutSeconds.Value) : null,
                 cancellationToken);
 
             // Duration shows minutes and seconds only, so 75 seconds prints as 01:15.
