@@ -6,7 +6,7 @@ using At.Dorsazo.WinSight.Models;
 
 namespace WinSight.Tests;
 
-// A12/A13: the diagnostics report, redacted for sharing. The health summaries in it come from the
+// The diagnostics report, redacted for sharing. The health summaries in it come from the
 // English catalogue (Loc.English), so this class shares the Loc collection.
 [Collection("Loc")]
 public class DiagnosticReportTests

@@ -4,7 +4,7 @@ using At.Dorsazo.WinSight.Services;
 
 namespace WinSight.Tests;
 
-// A10: the diagnostics health summary, the collector texts it judges, and crash grouping.
+// The diagnostics health summary, the collector texts it judges, and crash grouping.
 public class DiagnosticRulesTests
 {
     [Fact]

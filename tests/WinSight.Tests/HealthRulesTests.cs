@@ -4,7 +4,7 @@ using At.Dorsazo.WinSight.Services;
 
 namespace WinSight.Tests;
 
-// A4/A8: the six health checks on the Home page and in the scan popup.
+// The six health checks on the Home page and in the scan popup.
 public class HealthRulesTests
 {
     private static MachineInfo Healthy() => new()

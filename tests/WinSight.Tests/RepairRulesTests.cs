@@ -3,7 +3,7 @@ using At.Dorsazo.WinSight.Services;
 
 namespace WinSight.Tests;
 
-// A15–A18: repair start rules, the catalog's links to the runner and the health page, the
+// Repair start rules, the catalog's links to the runner and the health page, the
 // SMART panel's parsing, the console buffer and the runner's error paths.
 public class RepairRulesTests
 {

@@ -6,7 +6,7 @@ using ClosedXML.Excel;
 
 namespace WinSight.Tests;
 
-// A22: the system report, built once by ReportSnapshotBuilder and written in every format.
+// The system report, built once by ReportSnapshotBuilder and written in every format.
 public class ReportExportTests
 {
     internal static MachineInfo SampleMachine() => new()

@@ -5,7 +5,7 @@ using At.Dorsazo.WinSight.Services;
 
 namespace WinSight.Tests;
 
-// A7, A10, A19–A28: update check, startup arguments, preferences, links, product key, and the
+// Update check, startup arguments, preferences, links, product key, and the
 // smaller rules the collectors rest on.
 public class ServicesRulesTests
 {
