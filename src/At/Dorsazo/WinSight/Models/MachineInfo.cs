@@ -119,26 +119,26 @@ public class MachineInfo
     /// Keeps only the last five characters, e.g. "AAAAA-BBBBB-CCCCC-DDDDD-EFGHJ" gives
     /// "*****-*****-*****-*****-EFGHJ". The five-group prefix is fixed whatever the input layout.
     /// </summary>
-    private static string MaskKey(string s)
+    private static string MaskKey(string key)
     {
-        if (string.IsNullOrWhiteSpace(s) || s == "Unavailable") return "Unavailable";
+        if (string.IsNullOrWhiteSpace(key) || key == "Unavailable") return "Unavailable";
         // Trimmed first so surrounding whitespace neither counts toward the length nor shows in
         // the suffix.
-        var t = s.Trim();
-        if (t.Length < 5) return "Unavailable";
+        var trimmed = key.Trim();
+        if (trimmed.Length < 5) return "Unavailable";
 
-        return "*****-*****-*****-*****-" + t.Substring(t.Length - 5);
+        return "*****-*****-*****-*****-" + trimmed.Substring(trimmed.Length - 5);
     }
 
     /// <summary>
     /// Keeps the first eight characters, e.g. "00-1A-2B-3C-4D-5E" gives "00-1A-2B-**-**-**". The
     /// separator format is not checked.
     /// </summary>
-    private static string MaskMac(string s)
+    private static string MaskMac(string mac)
     {
-        if (string.IsNullOrWhiteSpace(s) || s == "Unavailable" || s.Length < 8)
+        if (string.IsNullOrWhiteSpace(mac) || mac == "Unavailable" || mac.Length < 8)
             return "Unavailable";
         
-        return s.Substring(0, 8) + "-**-**-**";
+        return mac.Substring(0, 8) + "-**-**-**";
     }
 }
