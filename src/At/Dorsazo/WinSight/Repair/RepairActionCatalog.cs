@@ -106,7 +106,7 @@ public static class RepairActionCatalog
         "SmartDiskLife",
         "SMART / Disk Life",
         "powershell",
-        DiskLife.ToArguments(@"$ProgressPreference='SilentlyContinue'; try { $rows = @(foreach ($disk in @(Storage\Get-PhysicalDisk -ErrorAction Stop)) { $counter = $null; try { $counter = $disk | Storage\Get-StorageReliabilityCounter -ErrorAction Stop } catch { }; [pscustomobject]@{ FriendlyName = [string]$disk.FriendlyName; MediaType = [string]$disk.MediaType; HealthStatus = [string]$disk.HealthStatus; Wear = $counter.Wear } }); Microsoft.PowerShell.Utility\ConvertTo-Json -InputObject $rows -Compress } catch { '[]' }"),
+        DiskLife.ToArguments(DiskLife.PrimaryScript),
         NeedsAdmin: true,
         Runtime: RepairRuntime.UnderTwoMinutes,
         TimeoutSeconds: 120,
