@@ -324,7 +324,7 @@ public sealed class AdvancedDiagnosticsService
                 var query = new EventLogQuery(logName, PathType.LogName, xpath) { ReverseDirection = true };
                 using var reader = new EventLogReader(query);
                 int errorItems = 0;
-                int criticalStandardErrors = 0;
+                int detailedCrashRecords = 0;
                 int standardWarningItems = 0;
 
                 while (true)
@@ -354,7 +354,7 @@ public sealed class AdvancedDiagnosticsService
                         // log get a formatted message. Later ones carry the placeholder text from
                         // NormalizeMessage. The counter is declared inside the log loop, so the
                         // limit restarts for each log.
-                        bool withMessage = criticalStandardErrors++ < MaxDetailedCrashRecordsPerLog;
+                        bool withMessage = detailedCrashRecords++ < MaxDetailedCrashRecordsPerLog;
                         var signature = new CrashEventSignature(crashKind.Value, time, processName);
                         crashCandidates.Add((signature, CreateEventItem(
                             record, time, level, logName, source, eventId, withMessage)));
