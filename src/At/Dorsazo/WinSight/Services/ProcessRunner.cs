@@ -164,7 +164,7 @@ public static class ProcessRunner
 
     internal static ProcessStartInfo CreateStartInfo(string trustedPath, string arguments, bool elevated)
     {
-        var profile = GetCommandProfile(trustedPath);
+        var encoding = GetOutputEncoding(trustedPath);
         // UseShellExecute must be false for redirection and a custom Environment to apply. The
         // working directory is fixed to the Windows directory.
         var startInfo = new ProcessStartInfo
@@ -177,8 +177,8 @@ public static class ProcessRunner
             RedirectStandardError = true,
             RedirectStandardInput = false,
             CreateNoWindow = true,
-            StandardOutputEncoding = profile,
-            StandardErrorEncoding = profile,
+            StandardOutputEncoding = encoding,
+            StandardErrorEncoding = encoding,
         };
 
         // Never inherit PATH or tenant-controlled PowerShell, PATHEXT, or module settings.
@@ -404,7 +404,7 @@ public static class ProcessRunner
         }
     }
 
-    private static Encoding GetCommandProfile(string fileName)
+    private static Encoding GetOutputEncoding(string fileName)
     {
         // Matched on the lower-cased base name, so "SFC.EXE" also gets UTF-16.
         var commandName = Path.GetFileNameWithoutExtension(fileName).ToLowerInvariant();
