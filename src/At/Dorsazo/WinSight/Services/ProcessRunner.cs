@@ -104,14 +104,14 @@ public static class ProcessRunner
         Set("PATH", string.Join(';', systemDirectory, windowsDirectory, Path.Combine(systemDirectory, "Wbem"), powerShellDirectory));
         Set("PATHEXT", ".COM;.EXE;.BAT;.CMD");
 
-        var powerShellUserModules = Path.Combine(powerShellDirectory, "Modules");
+        var powerShellModules = Path.Combine(powerShellDirectory, "Modules");
         // Every module path is under Program Files or the system directory; no per-user module
         // folder is searched.
         Set(
             "PSModulePath",
             string.Join(
                 ';',
-                powerShellUserModules,
+                powerShellModules,
                 Path.Combine(programFiles, @"WindowsPowerShell\Modules"),
                 Path.Combine(systemDirectory, @"WindowsPowerShell\v1.0\Modules")));
         Set("ProgramFiles", programFiles);
