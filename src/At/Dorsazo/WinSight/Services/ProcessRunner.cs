@@ -224,7 +224,7 @@ public static class ProcessRunner
         var startInfo = CreateStartInfo(trustedPath, arguments, Environment.IsPrivilegedProcess);
         using var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         // Started before Start, so Elapsed includes process startup.
-        var startedAt = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         if (!process.Start()) throw new InvalidOperationException($"Could not start trusted command '{fileName}'.");
 
         // Two writers and one reader. When the channel is full the pumps wait, which stops pipe
@@ -281,7 +281,7 @@ public static class ProcessRunner
         // Stays on the caller's context so the status lines below reach onLine like the others.
         var (timedOut, cancelled) = await completion.ConfigureAwait(true);
 
-        startedAt.Stop();
+        stopwatch.Stop();
         // -1 marks an exit code that could not be read.
         int exitCode = -1;
         try { exitCode = process.ExitCode; }
@@ -290,7 +290,7 @@ public static class ProcessRunner
         // here.
         if (timedOut) onLine($"ERROR: Command exceeded its {timeout!.Value.TotalSeconds:0}-second safety limit and was stopped.");
         else if (cancelled) onLine("CANCELLED: Command was stopped by the user.");
-        return new ProcessRunResult(exitCode, timedOut, cancelled, startedAt.Elapsed);
+        return new ProcessRunResult(exitCode, timedOut, cancelled, stopwatch.Elapsed);
     }
 
     /// <summary>
