@@ -275,7 +275,7 @@ public static class ProcessRunner
             pumpCts.Cancel();
             channel.Writer.TryComplete();
             try { await completion.WaitAsync(OutputDrainLimit).ConfigureAwait(false); }
-            catch (System.TimeoutException) { DiagnosticsLog.Warning($"{fileName} was still running after its output handler failed."); }
+            catch (TimeoutException) { DiagnosticsLog.Warning($"{fileName} was still running after its output handler failed."); }
             throw;
         }
         // Stays on the caller's context so the status lines below reach onLine like the others.
@@ -319,7 +319,7 @@ public static class ProcessRunner
         // cancelled.
         var timeoutTask = timeout is { } limit && limit > TimeSpan.Zero
             ? Task.Delay(limit, monitorCts.Token)
-            : Task.Delay(global::System.Threading.Timeout.InfiniteTimeSpan, monitorCts.Token);
+            : Task.Delay(Timeout.InfiniteTimeSpan, monitorCts.Token);
         var winner = await Task.WhenAny(exited, timeoutTask, cancelSignal.Task).ConfigureAwait(false);
         var timedOut = false;
         var cancelled = false;
