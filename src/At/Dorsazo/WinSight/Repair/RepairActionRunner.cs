@@ -75,7 +75,7 @@ public static class RepairActionRunner
         Action onStopFailed,
         CancellationToken cancellationToken)
     {
-        var startedAt = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         // With UseShellExecute output cannot be redirected. Start may also return null here, which
         // is turned into an exception that RunAsync catches.
         using var process = Process.Start(new ProcessStartInfo
@@ -112,7 +112,7 @@ public static class RepairActionRunner
             if (await TryStopAsync(() => owned.Kill(entireProcessTree: true),
                     token => owned.WaitForExitAsync(token), StopConfirmationLimit, action.Command))
             {
-                return new ProcessRunResult(-1, !wasUserCancel, wasUserCancel, startedAt.Elapsed);
+                return new ProcessRunResult(-1, !wasUserCancel, wasUserCancel, stopwatch.Elapsed);
             }
 
             // The kill was not confirmed, so the run waits for exit with no limit and then reports
@@ -121,7 +121,7 @@ public static class RepairActionRunner
             await owned.WaitForExitAsync();
         }
 
-        return new ProcessRunResult(process.ExitCode, false, false, startedAt.Elapsed);
+        return new ProcessRunResult(process.ExitCode, false, false, stopwatch.Elapsed);
     }
 
     // Processes whose parent is parentId. One that exits before it is opened is skipped.
