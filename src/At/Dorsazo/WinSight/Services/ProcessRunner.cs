@@ -398,7 +398,7 @@ public static class ProcessRunner
         catch
         {
             // Code page 850 is the historical console code page used by Windows
-            // in Western Europe and preserves boxed-drawing characters.
+            // in Western Europe and preserves box-drawing characters.
             try { return Encoding.GetEncoding(850); }
             catch { return Encoding.UTF8; }
         }

@@ -34,7 +34,7 @@ public sealed class RepairItem
     public RepairAction Action { get; }
 
     // Lowercased label + search keywords in the current language; the filter matches against
-    // this instead of re-searching the plist on every keystroke.
+    // this instead of re-searching the list on every keystroke.
     internal string SearchText { get; }
 }
 
