@@ -146,38 +146,38 @@ public partial class MainWindow : Window
 
         page.Children.Add(saveFormatGrid);
 
-        var fmt2 = new UniformGrid { Columns = 2 };
-        fmt2.Children.Add(CreateSaveFormatCard(
+        var moreFormatsGrid = new UniformGrid { Columns = 2 };
+        moreFormatsGrid.Children.Add(CreateSaveFormatCard(
             "HTML",
             "Simple shareable report page.",
             "Winsight-Info.html",
             () => SaveHtml(_isProMode && includeSensitive.IsChecked == true)));
-        fmt2.Children.Add(CreateSaveFormatCard(
+        moreFormatsGrid.Children.Add(CreateSaveFormatCard(
             "XLSX",
             "Excel workbook with report metadata.",
             "Winsight-Info.xlsx",
             () => SaveXlsx(_isProMode && includeSensitive.IsChecked == true)));
-        fmt2.Children.Add(CreateSaveFormatCard(
+        moreFormatsGrid.Children.Add(CreateSaveFormatCard(
             "TXT",
             "Readable plain text summary.",
             "Winsight-Info.txt",
             () => SaveTxt(_isProMode && includeSensitive.IsChecked == true)));
-        fmt2.Children.Add(CreateSaveFormatCard(
+        moreFormatsGrid.Children.Add(CreateSaveFormatCard(
             "Support Bundle (.zip)",
             "Redacted TXT + JSON + PDF with a privacy manifest.",
             "Winsight-SupportBundle.zip",
             () => SaveSupportBundle(_isProMode && includeSensitive.IsChecked == true),
             "Create support bundle"));
-        fmt2.Children.Add(CreateSaveFormatCard(
+        moreFormatsGrid.Children.Add(CreateSaveFormatCard(
             "Compare Reports",
             "Compare a previous WinSight JSON report with the current system.",
             "Winsight-Comparison.md",
             () => CompareSnapshot(_isProMode && includeSensitive.IsChecked == true), "Choose previous report"));
         // Console log export
-        fmt2.Children.Add(CreateSaveFormatCard("Console Log (TXT)", "Save the current Repair/Checks console output.", "Winsight-Console.txt", SaveConsoleLog, "Save console log"));
+        moreFormatsGrid.Children.Add(CreateSaveFormatCard("Console Log (TXT)", "Save the current Repair/Checks console output.", "Winsight-Console.txt", SaveConsoleLog, "Save console log"));
         // The secondary formats are added through AddCategoryIfAnyActions rather than added
         // directly like the first grid.
-        AddCategoryIfAnyActions(page, "More export formats", fmt2, false, true);
+        AddCategoryIfAnyActions(page, "More export formats", moreFormatsGrid, false, true);
         if (!_isProMode)
         {
             page.Children.Add(new TextBlock
