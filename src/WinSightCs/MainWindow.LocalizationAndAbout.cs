@@ -46,13 +46,13 @@ public partial class MainWindow
         _isDarkMode = preferences.IsDarkMode ?? _isDarkMode;
         _language = preferences.Language ?? _language;
         _lastExportDirectory = preferences.LastExportDirectory ?? _lastExportDirectory;
-        UpdateLanguageToggle();
+        ApplyLanguagePreference();
     }
 
     /// <summary>
     /// Switches the one language setting, which the views and T both read, to _language.
     /// </summary>
-    private void UpdateLanguageToggle() => Loc.Language = Loc.FromPreference(_language);
+    private void ApplyLanguagePreference() => Loc.Language = Loc.FromPreference(_language);
 
     private void Render()
     {

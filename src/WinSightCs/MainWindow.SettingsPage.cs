@@ -352,7 +352,7 @@ public partial class MainWindow
             // Only the fixed values "Deutsch" or "English" are stored, never the displayed label.
             _language = selectedLanguage is germanText ? "Deutsch" : "English";
             SaveUiPreferences();
-            UpdateLanguageToggle();
+            ApplyLanguagePreference();
             // A full Render is done rather than ShowSettings because a language change affects
             // every visible string, not just this page.
             Render();
