@@ -91,7 +91,7 @@ public partial class MainWindow
     /// Passes the literal texts of a page (TextBlocks, string contents and tooltips) through T.
     /// It walks the logical tree, so it also works before the page is shown.
     /// </summary>
-    private void LocalizeVisualTree(DependencyObject root)
+    private void LocalizeLogicalTree(DependencyObject root)
     {
         if (!IsGerman)
         {
@@ -116,7 +116,7 @@ public partial class MainWindow
 
         foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>().ToList())
         {
-            LocalizeVisualTree(child);
+            LocalizeLogicalTree(child);
         }
     }
 

@@ -204,7 +204,7 @@ namespace At.Dorsazo.WinSight
         {
             // The tree is localized once before it is wrapped and again after it is attached, so
             // elements that appear only after wrapping are also covered.
-            LocalizeVisualTree(content);
+            LocalizeLogicalTree(content);
             var scroll = new ScrollViewer
             {
                 Content = content,
@@ -215,7 +215,7 @@ namespace At.Dorsazo.WinSight
             {
                 ContentFrame.Content = scroll;
             }
-            LocalizeVisualTree(scroll);
+            LocalizeLogicalTree(scroll);
         }
 
         private Border Card(UIElement child) => new Border
