@@ -320,7 +320,7 @@ public partial class MainWindow : Window
             var path = PickSavePath("Winsight-Info.json", "JSON file (*.json)|*.json|All files (*.*)|*.*");
             if (string.IsNullOrWhiteSpace(path)) return;
             var snapshot = BuildReportSnapshot(includeSensitive);
-            var json = System.Text.Json.JsonSerializer.Serialize(snapshot, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+            var json = JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(path, json, Encoding.UTF8);
             ShowExportSaved(path);
         }
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
             var oldJson = File.ReadAllText(dialog.FileName, Encoding.UTF8);
             // A JSON literal null deserializes to null and is rejected here. Malformed JSON throws
             // from the deserializer and is reported by the same catch.
-            var oldSnapshot = System.Text.Json.JsonSerializer.Deserialize<Export.ReportSnapshot>(oldJson)
+            var oldSnapshot = JsonSerializer.Deserialize<Export.ReportSnapshot>(oldJson)
                               ?? throw new InvalidDataException("The selected file is not a valid WinSight snapshot.");
             var newSnapshot = BuildReportSnapshot(includeSensitive);
 
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
                 // the same moment and the same privacy mode.
                 var snapshot = BuildReportSnapshot(includeSensitive);
                 File.WriteAllText(Path.Combine(tempFolder, "Winsight-Info.txt"), Export.ReportExportBuilder.ToPlainText(snapshot), Encoding.UTF8);
-                File.WriteAllText(Path.Combine(tempFolder, "Winsight-Info.json"), System.Text.Json.JsonSerializer.Serialize(snapshot, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
+                File.WriteAllText(Path.Combine(tempFolder, "Winsight-Info.json"), JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
                 Export.PdfReportWriter.Write(Path.Combine(tempFolder, "Winsight-Info.pdf"), snapshot);
 
                 // The manifest wording must match what the snapshot actually contains for the
