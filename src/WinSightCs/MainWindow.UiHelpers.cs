@@ -44,7 +44,7 @@ namespace At.Dorsazo.WinSight
                 Cursor = System.Windows.Input.Cursors.Hand,
             };
 
-            button.Content = new System.Windows.Controls.Viewbox
+            button.Content = new Viewbox
             {
                 Width = 11,
                 Height = 11,
@@ -55,10 +55,10 @@ namespace At.Dorsazo.WinSight
             // through TemplatedParent. The triggers then change the named border's Background, so
             // the Background set on the button does not outrank them.
             var style = new Style(typeof(System.Windows.Controls.Button));
-            style.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, background));
-            style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderBrushProperty, borderBrush));
-            style.Setters.Add(new Setter(System.Windows.Controls.Control.BorderThicknessProperty, new Thickness(1)));
-            style.Setters.Add(new Setter(System.Windows.Controls.Control.PaddingProperty, new Thickness(0)));
+            style.Setters.Add(new Setter(Control.BackgroundProperty, background));
+            style.Setters.Add(new Setter(Control.BorderBrushProperty, borderBrush));
+            style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
+            style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
 
             var template = new ControlTemplate(typeof(System.Windows.Controls.Button));
             var borderFactory = new FrameworkElementFactory(typeof(Border));
@@ -79,8 +79,8 @@ namespace At.Dorsazo.WinSight
             });
 
             var contentFactory = new FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
-            contentFactory.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            contentFactory.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            contentFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            contentFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             borderFactory.AppendChild(contentFactory);
             template.VisualTree = borderFactory;
 
@@ -109,7 +109,7 @@ namespace At.Dorsazo.WinSight
             // touched.
             if (string.IsNullOrWhiteSpace(value))
             {
-                System.Windows.MessageBox.Show(T("No link available."), T("Copy link"), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(T("No link available."), T("Copy link"), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -121,7 +121,7 @@ namespace At.Dorsazo.WinSight
             {
                 // Failures are shown to the user, unlike the icon copy button, which only logs
                 // them.
-                System.Windows.MessageBox.Show(ex.Message, T("Copy link failed"), MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, T("Copy link failed"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
