@@ -201,7 +201,7 @@ public partial class MainWindow : Window
 
     private Border BuildBadge(string text, Brush bg, Brush fg)
     {
-        var badge = new Border
+        return new Border
         {
             Background = bg,
             CornerRadius = new CornerRadius(8),
@@ -217,8 +217,6 @@ public partial class MainWindow : Window
                 FontWeight = FontWeights.SemiBold
             }
         };
-
-        return badge;
     }
 
     private void ShowInfoPopup(CommandHelpInfo info)

@@ -34,7 +34,7 @@ public partial class MainWindow
         check.VerticalAlignment = VerticalAlignment.Center;
         check.HorizontalAlignment = HorizontalAlignment.Left;
 
-        var tile = new Border
+        return new Border
         {
             Margin = new Thickness(6),
             Padding = new Thickness(12, 10, 12, 10),
@@ -45,7 +45,6 @@ public partial class MainWindow
             Background = ThemeBrush("InputBackgroundBrush", "#252A2D"),
             Child = check
         };
-        return tile;
     }
 
     private int GetResponsiveSafetyColumns()

@@ -173,10 +173,9 @@ public partial class MainWindow : Window
         private void UpdateModeHint()
         {
             var modeLabel = _isProMode ? T("Advanced") : T("Basic");
-            var mode = modeLabel;
 
             if (ModeHintButtonText is not null)
-                ModeHintButtonText.Text = mode;
+                ModeHintButtonText.Text = modeLabel;
 
             if (ModeHintButtonIcon is not null)
             {
@@ -249,8 +248,7 @@ public partial class MainWindow : Window
                 var diagnosticsService = new AdvancedDiagnosticsService();
                 // On failure _diagnosticSnapshot keeps its previous value. The error text is only
                 // shown when there is no snapshot at all.
-                var diagnostic = await diagnosticsService.CaptureAsync(progress);
-                _diagnosticSnapshot = diagnostic;
+                _diagnosticSnapshot = await diagnosticsService.CaptureAsync(progress);
             }
             catch (Exception ex)
             {
