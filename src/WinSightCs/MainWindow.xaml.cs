@@ -332,7 +332,7 @@ public partial class MainWindow : Window
             var overall = snapshot.DriverIssues.Count > 0
                 || snapshot.CrashCount7Days > 0
                 || hasPerformanceAttention
-                || snapshot.ErrorCount7Days >= 15
+                || snapshot.ErrorCount7Days >= DiagnosticHealthService.ErrorAttentionThreshold
                     ? "Attention"
                     : "Good";
             // Only two states reach the badge, so any value other than "Good" uses the Attention
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
             tiles.Children.Add(DiagnosticStatusTile("Drivers", snapshot.DriverIssues.Count == 0 ? "No issues" : $"{snapshot.DriverIssues.Count} issue(s)", snapshot.DriverIssues.Count == 0 ? HealthSeverity.Good : HealthSeverity.Attention));
             // Uses the same 15-error threshold as the overall status, so this tile and the badge
             // agree on the event log.
-            tiles.Children.Add(DiagnosticStatusTile("Event log", $"{snapshot.ErrorCount7Days} errors • {snapshot.WarningCount7Days} warnings", snapshot.ErrorCount7Days >= 15 ? HealthSeverity.Attention : HealthSeverity.Good));
+            tiles.Children.Add(DiagnosticStatusTile("Event log", $"{snapshot.ErrorCount7Days} errors • {snapshot.WarningCount7Days} warnings", snapshot.ErrorCount7Days >= DiagnosticHealthService.ErrorAttentionThreshold ? HealthSeverity.Attention : HealthSeverity.Good));
             content.Children.Add(tiles);
 
             return Card(content);
