@@ -258,7 +258,7 @@ public partial class MainWindow
                     {
                         // Only children registered as action tiles are added, so matched.Count
                         // counts action tiles and nothing else.
-                        if (_repairActionTiles.Any(item => ReferenceEquals(item.Item1, child)))
+                        if (_repairActionTiles.Any(item => ReferenceEquals(item.element, child)))
                         {
                             matched.Add(child);
                         }
