@@ -519,7 +519,7 @@ public partial class MainWindow
 
             var pills = new WrapPanel
             {
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Left,
                 Orientation = System.Windows.Controls.Orientation.Horizontal
             };
 
@@ -539,8 +539,8 @@ public partial class MainWindow
             var cmdButton = new Button
             {
                 Tag = action.Title,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0),
                 Padding = new Thickness(10, 8, 10, 8),
                 MinWidth = 0,
