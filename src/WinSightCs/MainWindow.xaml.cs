@@ -193,11 +193,11 @@ public partial class MainWindow : Window
 
         private void ShowDiagnostics()
         {
-                _diagnosticsView.Render();
-                ShowView(_diagnosticsView);
-                // The first visit starts a scan. After a failed or cancelled scan only Refresh starts
-                // another, and the model ignores this call while a scan runs.
-                _ = _diagnosticsModel.RefreshIfNeverScannedAsync();
+            _diagnosticsView.Render();
+            ShowView(_diagnosticsView);
+            // The first visit starts a scan. After a failed or cancelled scan only Refresh starts
+            // another, and the model ignores this call while a scan runs.
+            _ = _diagnosticsModel.RefreshIfNeverScannedAsync();
         }
 
         private async Task RefreshDiagnosticsAsync(bool force)
